@@ -1,0 +1,11 @@
+using System;
+using Xunit;
+
+public class EqualizerTests
+{
+    [Fact]
+    public void CutCascadesPassTheirSelfTest()
+    {
+        Equalizer.TestAdvanced();
+    }
+}
