@@ -64,7 +64,7 @@ internal partial class RackWindow : Form {
         // Counts the non-off bands in the set being edited. The right set is used only when
         // channel 1 is shown unlinked.
         foreach (DynamicBand band in channel == 1 && !model.StereoLink ? model.RightDynamic : model.Dynamic)
-            if (band.Mode != DynamicMode.Off) activeBands++;
+            if ((DynamicMode)band.Mode != DynamicMode.Off) activeBands++;
         if (activeBands > 0)
             TextAt(g,
                 "DYNAMIC " + activeBands + " · SELECTED Δ " + dynamicDelta.ToString("+0.0;-0.0;0.0", CultureInfo.InvariantCulture) + " dB · STATIC EQ CURVE",
@@ -126,7 +126,7 @@ internal partial class RackWindow : Form {
             // The band is written only on OK; Cancel leaves every setting as it was and skips
             // Changed.
             using (liveTimer) if (f.ShowDialog(this) == DialogResult.OK) {
-                DynamicBand band = SelectedDynamics; band.Mode = (DynamicMode)mode.SelectedIndex;
+                DynamicBand band = SelectedDynamics; band.Mode = (int)(DynamicMode)mode.SelectedIndex;
                 band.Threshold = (double)fields[0].Value; band.Ratio = (double)fields[1].Value; band.Range = (double)fields[2].Value; band.Attack = (double)fields[3].Value; band.Release = (double)fields[4].Value;
                 Changed();
             }
@@ -299,7 +299,7 @@ internal partial class RackWindow : Form {
 
     private void DrawDynamicGainMeter(Graphics g) {
         const float change = 12;
-        string state = GainChangeState(SelectedDynamics.Mode != DynamicMode.Off, audio != null && audio.SupportsPro);
+        string state = GainChangeState((DynamicMode)SelectedDynamics.Mode != DynamicMode.Off, audio != null && audio.SupportsPro);
         // Shows zero unless the stage is live, then a value clamped to ±12 dB.
         float value = state == null ? SafeGainChange(dynamicDelta, -change, change) : 0;
         if (state != null)

@@ -29,6 +29,10 @@ internal partial class RackWindow : Form {
  /// </summary>
  EqSettings model=new EqSettings(), bankA=new EqSettings(), bankB=new EqSettings();
  bool output=true, preview, loading, enabled, bypassed=false, bankIsB;
+ /// <summary>
+ /// Full graph range in Hz; Zoomed compares against these exact literals, so ResetZoom must
+ /// restore exactly the same values.
+ /// </summary>
  double zoomLow=20, zoomHigh=30000;
  float[] truePeakHold=new float[2], truePeakCurrent=new float[2];
  readonly List<EditSnapshot> undoEdits=new List<EditSnapshot>(), redoEdits=new List<EditSnapshot>();

@@ -366,65 +366,48 @@ internal partial class RackWindow : Form {
     }
 
     /// <summary>
-    /// Runs the window's message loop, so a timer drives the popup menus from Tick; it must run
-    /// after the other tests.
+    /// Runs the window's message loop, so the popup menus are driven from a delegate posted once
+    /// the window is shown; it must run after the other tests.
     /// </summary>
     void TestSlopeMenus() {
         Exception failure = null;
-        // An exception thrown in Tick reaches this handler instead of the throw sites. The handler
-        // stores it, ends the loop, and the stored exception is rethrown once Run returns.
+        // An exception thrown on the UI thread reaches this handler instead of the throw sites.
+        // Only the latest one is kept, and the slope loop checks it after each DoEvents.
         System.Threading.ThreadExceptionEventHandler exceptionHandler
             = delegate(object sender, System.Threading.ThreadExceptionEventArgs args) {
                 failure = args.Exception;
-                Console.WriteLine(args.Exception);
-                Application.Exit();
             };
         Application.ThreadException += exceptionHandler;
         using (Timer closeTimer = new Timer()) {
-            int cycle = 0;
             closeTimer.Interval = 150;
             closeTimer.Tick += delegate {
-                // Entry c is the text the item at index expected must show, already checked, on
-                // cycle c.
-                string[] labels = {
-                    "36 dB/octave", "36 dB/octave",
-                    "48 dB/octave", "48 dB/octave", "48 dB/octave", "48 dB/octave",
-                    "12 dB/octave", "24 dB/octave"
-                };
-                // Cycles 0–3 open the HPF menu and cycles 4–7 the LPF menu; expected walks items 1
-                // to 4 in each half.
-                bool high = cycle >= 4;
-                int expected = high ? (cycle - 4) % 4 + 1 : cycle % 4 + 1;
-                if (high) {
-                    ShowLPFMenu();
-                } else {
-                    ShowHPFMenu();
-                }
-                ToolStripMenuItem item = (ToolStripMenuItem)whiteMenu.Items[expected];
-                if (!item.Checked || item.Text != labels[cycle])
-                    throw new Exception("Current filter slope is not checked.");
-                // Picking the item must close the menu, set the matching slope and leave that
-                // filter's frequency as it was.
-                item.PerformClick();
-                if (whiteMenu.Visible)
-                    throw new Exception("Filter slope menu did not close after selection.");
-                if (high && model.LPFrequency != 12000)
-                    throw new Exception("LPF frequency disturbed by slope menu.");
-                if (high && model.LPSlope != expected)
-                    throw new Exception("Wrong LPF slope selected.");
-                if (!high && model.HPFrequency != 70)
-                    throw new Exception("HPF frequency disturbed by slope menu.");
-                if (!high && model.HPSlope != expected)
-                    throw new Exception("Wrong HPF slope selected.");
-                cycle++;
-                // After the eighth cycle the menu is closed.
-                if (cycle == labels.Length)
-                    whiteMenu.Close();
+                // The timer is stopped first so that a later tick cannot close the window a second
+                // time.
+                closeTimer.Stop();
+                Close();
             };
-            // The timer starts only when the window is shown, so no menu opens before the form is
-            // visible.
             EventHandler opened = delegate {
-                closeTimer.Enabled = true;
+                // BeginInvoke queues the run until the current message has finished.
+                BeginInvoke((MethodInvoker)delegate {
+                    try {
+                        // There are three rounds, each doing the low popup and then the high one.
+                        // Item i must set slope 6, 12, 24 or 48, and the same popup object must
+                        // survive between uses.
+                        for (int round = 0; round < 3; round++)
+                            foreach (bool high in new[] { false, true }) {
+                                for (int i = 0; i < 4; i++) {
+                                    SlopeMenu(high, TestPoint(high ? 300 : 1240, 735));
+                                    ContextMenuStrip popup = high ? highSlopeMenu : lowSlopeMenu;
+                                    popup.Items[i].PerformClick(); popup.Close(ToolStripDropDownCloseReason.ItemClicked);
+                                    Application.DoEvents(); if (failure != null) throw new Exception("Slope popup raised a UI exception.", failure);
+                                    if (popup.IsDisposed || (high ? model.HPSlope : model.LPSlope) != new[] { 6, 12, 24, 48 }[i]) throw new Exception("Slope popup lifetime or selection failed.");
+                                    // The menu is reopened at the same point, and the chosen item
+                                    // must now show the checkmark.
+                                    SlopeMenu(high, TestPoint(high ? 300 : 1240, 735)); if (!((ToolStripMenuItem)popup.Items[i]).Checked) throw new Exception("Slope menu checkmark is stale."); popup.Close(ToolStripDropDownCloseReason.AppClicked); Application.DoEvents();
+                                }
+                            }
+                    } catch (Exception ex) { failure = ex; } finally { closeTimer.Start(); }
+                });
             };
             Shown += opened;
             try {

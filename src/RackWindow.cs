@@ -30,38 +30,15 @@ partial class RackWindow : Form {
   [DllImport("user32.dll")] static extern short GetAsyncKeyState(int key);
   [DllImport("user32.dll")] static extern int GetGuiResources(IntPtr process,int flags);
   readonly Bitmap skin;
-  readonly RackComboBox device, preset;
-  readonly System.Windows.Forms.Timer timer;
-  readonly ToolTip tips;
-  readonly ContextMenuStrip context;
-  readonly Dictionary<string, EqSettings> presetStates;
-  readonly ToolStripMenuItem matchMenu;
-  readonly Button minimiseButton, closeButton;
-  readonly Dictionary<int, Font> controlFonts;
-  readonly int[,] rememberedDynamicMode;
-  readonly bool preview;
-  /// <summary>
-  /// model is the live edited settings; bankA and bankB start as defaults and are restored
-  /// alongside model by History.
-  /// </summary>
-  DeviceEffect audio; EqSettings model, bankA = EqSettings.Default(), bankB = EqSettings.Default();
-  bool output, enabled, bypassed, bankIsB, loading, dragging, parametricMode, renderingDisposed;
-  readonly bool[] bandSelection;
-  int selected, channel, drag, heartbeat, rate, clipBits, editedKnob;
-  bool snapPeaks, auditioning, marquee, slopeSnap, zoomDragging, closingRackEditor, detectorListen, detectorLatched, detectorLatchMode;
+  bool dragging, renderingDisposed;
+  bool auditioning, marquee, slopeSnap, zoomDragging, closingRackEditor, detectorListen, detectorLatched, detectorLatchMode;
   double snappedFrequency;
   PointF marqueeStart, marqueeEnd;
-  int pendingSingleBand, auditionKey;
-  float left, right, zoomStart; DateTime lastActivity, boundaryUntil, limitUntil, noticeUntil;
-  /// <summary>
-  /// Full graph range in Hz; Zoomed compares against these exact literals, so ResetZoom must
-  /// restore exactly the same values.
-  /// </summary>
-  double zoomLow = 20, zoomHigh = 30000;
+  int auditionKey;
+  float zoomStart;
   int boundaryHit;
-  double[] response; float[] spectrum; PointF groupMouseDown; string status;
-  float scale, ox, oy; PointF dragStart; double dragValue, dragFrequency, graphDbOffset; int lastGraphBand;
-  float[,] peakCandidates;
+  PointF groupMouseDown;
+  PointF dragStart; double dragValue, dragFrequency, graphDbOffset;
   ContextMenuStrip highSlopeMenu, lowSlopeMenu, flatScopeMenu;
   Bitmap rackEarMaterial;
   Size chassisRegionSize; float chassisRegionScale, chassisRegionX, chassisRegionY;
@@ -238,31 +215,23 @@ partial class RackWindow : Form {
   /// <summary>
   /// Both lists are used as stacks, with the newest snapshot at the end.
   /// </summary>
-  readonly List<EditSnapshot> undoEdits=new List<EditSnapshot>(), redoEdits=new List<EditSnapshot>();
   EditSnapshot lastEdit;
-  PresetLibrary library; string currentSession; DateTime sessionDue=DateTime.MaxValue;
-  int analyserMode, averageMs=400; bool analyserHold;
-  DateTime lastAnalyzerTick=DateTime.UtcNow;
-  readonly float[] inputDisplay=new float[128], inputHold=new float[128], outputHold=new float[128];
+  PresetLibrary library; string currentSession;
+  bool analyserHold;
   float dynamicDelta;
-  readonly float[] inputBinsBuffer=new float[128], outputBinsBuffer=new float[128];
-  readonly PointF[] spectrumPoints=new PointF[128];
-  readonly float[] meterInput=new float[96], meterOutput=new float[96], meterPre=new float[96], meterInputHold=new float[96], meterOutputHold=new float[96], selectedBandRms=new float[96];
   bool selectedBandMeterReady;
-  int meterFlags, pointerModule=-1;
+  int meterFlags;
   bool metersAvailable;
-  float limiterGainReduction; int drawingModule=-1;
-  readonly float[] truePeakHold=new float[96], truePeakCurrent=new float[96];
+  float limiterGainReduction;
   bool controllerShortcutRegistered;
   NotifyIcon tray; Icon trayIcon; ContextMenuStrip trayMenu;
   ToolStripMenuItem undoMenu, redoMenu, trayDevice, trayState, trayBypass, startAtSignIn;
   string preferredDevice, savedSelection; bool desktopReady;
   int trayTicks;
   SignalWindow signalWindow;
-  InputMonitor inputMonitor; DateTime inputRetry;
-  LicensingService licensing; DateTime licenceChecked, certificatePublished;
+  InputMonitor inputMonitor;
+  LicensingService licensing;
   string licencePublishError;
-  readonly RackValue[] inlineDynamic=new RackValue[DeviceEffect.Bands];
   TextBox rackValueEditor=new TextBox();
   /// <summary>
   /// Clears both stacks and captures the current state as the baseline the next edit is compared
