@@ -15,7 +15,6 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Threading;
 using System.Windows.Forms;
-using CoreAudio;
 using Microsoft.Win32;
 using MemoryMappedFiles = System.IO.MemoryMappedFiles;
 
