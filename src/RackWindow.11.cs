@@ -15,6 +15,34 @@ internal partial class RackWindow : Form
 {
     private sealed partial class SignalWindow : Form
     {
+        private readonly Font owned = new Font("Segoe UI", 11f);
+        private readonly RackComboBox outputs = new RackComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
+        private readonly RackComboBox source = new RackComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
+        private readonly RackComboBox route = new RackComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
+        /// <summary>
+        /// Frequency, sweep end, sweep length, level and noise width, in that order.
+        /// </summary>
+        private readonly RackValue[] values = new RackValue[5];
+        private readonly SettingsButton start = new SettingsButton { Name = "SignalStart", Text = "START" };
+        private readonly SettingsButton stop = new SettingsButton { Name = "SignalStop", Text = "STOP" };
+        private readonly SettingsButton loop = new SettingsButton { Name = "SignalLoop" };
+        private readonly Label status = new Label { Name = "SignalStatus" };
+        private readonly System.Windows.Forms.Timer refresh = new System.Windows.Forms.Timer { Interval = 100 };
+        /// <summary>
+        /// The window's own player; the rack's engine is never used for test signals.
+        /// </summary>
+        private readonly TestSignalPlayer player = new TestSignalPlayer();
+        /// <summary>
+        /// Set when a close was deferred until the player stops.
+        /// </summary>
+        private bool closing;
+        private bool sweepLoop;
+        private bool continuous;
+        private RackWindow rackOwner;
+        private EventHandler deviceChanged;
+        private float dialogScale;
+        private Font scaledFont;
+        private Bitmap surface;
         internal SignalWindow(RackWindow rack)
         {
             // Test Signals owns its dedicated session. Closing or losing it cannot affect Rack or Monitoring.
