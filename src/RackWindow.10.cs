@@ -38,6 +38,19 @@ internal partial class RackWindow : Form
         /// </summary>
         internal string Key() { using (MemoryStream ms=new MemoryStream()) using (BinaryWriter w=new BinaryWriter(ms)) { Write(w,Settings); Write(w,A); Write(w,B); w.Write(Bypass); w.Write(BankB); return Convert.ToBase64String(ms.ToArray()); } }
         internal string SettingsKey() { using (MemoryStream ms=new MemoryStream()) using (BinaryWriter w=new BinaryWriter(ms)) { Write(w,Settings); return Convert.ToBase64String(ms.ToArray()); } }
+        /// <summary>
+        /// Writes every field that undo restores, always in this order: switches, scalar values,
+        /// masks and range, the six band arrays, then both dynamic sets band by band.
+        /// </summary>
+        static void Write(BinaryWriter w, EqSettings s)
+        {
+            foreach (bool flag in new[] { s.MidSide, s.StereoLink, s.HPEnabled, s.LPEnabled, s.LimiterEnabled, s.Limiter4x, s.WarmthEnabled, s.WarmthCompensate }) w.Write(flag);
+            foreach (double value in new[] { s.Preamp, s.HPFrequency, s.LPFrequency, s.HPSlope, s.LPSlope, s.LimiterGain, s.LimiterCeiling, s.LimiterRelease, s.WarmthDrive, s.WarmthTone, s.WarmthMix }) w.Write(value);
+            w.Write(s.BandBypass); w.Write(s.RightBandBypass); w.Write(s.GainRange);
+            foreach (double[] array in new[] { s.Gain, s.Frequency, s.Q, s.RightGain, s.RightFrequency, s.RightQ }) foreach (double value in array) w.Write(value);
+            foreach (DynamicBand[] set in new[] { s.Dynamic, s.RightDynamic })
+                foreach (DynamicBand d in set) { w.Write(d.Mode); w.Write(d.Threshold); w.Write(d.Ratio); w.Write(d.Range); w.Write(d.Attack); w.Write(d.Release); }
+        }
     }
 
     internal static readonly Color Cyan = Color.FromArgb(95,237,242);
@@ -45,6 +58,7 @@ internal partial class RackWindow : Form
     internal static readonly Color Muted = Color.FromArgb(166,177,177);
     static readonly Color White = Color.FromArgb(232,232,218);
     static readonly Color Gold = Color.FromArgb(255,212,102);
+    static readonly Color Silver = Color.FromArgb(198,204,202);
     /// <summary>
     /// Indexed by knob number together with KnobMaximum. KnobLow and KnobHigh ignore entry 2 and
     /// use the current band gain range in its place.
