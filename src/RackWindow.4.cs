@@ -393,4 +393,13 @@ internal partial class RackWindow : Form {
   // y=211.
   return new PointF(x,211-(float)Clamp(response[i],-1.5*BandGainRange,1.5*BandGainRange)*94f/BandGainRange);
  }
+ /// <summary>
+ /// The band whose graph dot lies nearest p, or -1 outside the graph. The selected dot is drawn on
+ /// top, so it wins a tie.
+ /// </summary>
+ int GraphBand(PointF p){if(!Hit(p,112,117,1305,205))return -1;
+  int best=-1;double nearest=double.MaxValue;
+  for(int i=0;i<31;i++){PointF dot=BandPoint(i);double d=(dot.X-p.X)*(dot.X-p.X)+(dot.Y-p.Y)*(dot.Y-p.Y);if(d<nearest||d==nearest&&i==selected){nearest=d;best=i;}}
+  return best;
+ }
 }
