@@ -226,6 +226,13 @@ internal partial class RackWindow : Form {
         }
     }
     /// <summary>
+    /// The band frequency is typed into its own dialog, which shows the neighbour limits; every
+    /// other knob is typed into its readout.
+    /// </summary>
+    private void EditNumber(int knob) {
+        if (knob==1) EditBandFrequency(); else BeginRackValueEdit(knob);
+    }
+    /// <summary>
     /// Returns false when p is on no frequency label, so the caller can try other handling.
     /// Otherwise it ends any audition, drag or capture and narrows the selection to this single
     /// band (31 entries cleared), so the edit affects only that band.
