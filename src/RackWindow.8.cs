@@ -337,6 +337,23 @@ internal partial class RackWindow:Form{
         if(step!=0)SetKnob(knob,ScrolledSlope(KnobValue(knob),step),false);
     }
     /// <summary>
+    /// Each cut filter has one popup, built on first use and shown again afterwards. The check mark
+    /// follows the current slope on every showing, and a choice is set through SetKnob like a
+    /// scrolled slope.
+    /// </summary>
+    private void SlopeMenu(bool highPass,Point clientPoint){
+        int[] slopes={6,12,24,48};
+        ContextMenuStrip menu=highPass?highSlopeMenu:lowSlopeMenu;
+        if(menu==null){
+            menu=new ContextMenuStrip();
+            foreach(int slope in slopes){int value=slope;menu.Items.Add(new ToolStripMenuItem(value+" dB/octave",null,delegate{SetKnob(highPass?6:7,value,false);}));}
+            if(highPass)highSlopeMenu=menu;else lowSlopeMenu=menu;
+        }
+        double current=highPass?model.HPSlope:model.LPSlope;
+        for(int i=0;i<slopes.Length;i++)((ToolStripMenuItem)menu.Items[i]).Checked=current==slopes[i];
+        menu.Show(this,clientPoint);
+    }
+    /// <summary>
     /// Moves half the step, then tries to snap. If snapping does not move in the step's direction,
     /// it keeps the unsnapped half-step. If that does not move either, it nudges 0.1. Example:
     /// snapping from 24 with step 1, 24.5 snaps back to 24, so 24.5 is kept. With step 0.02 from
