@@ -115,10 +115,10 @@ internal partial class RackWindow : Form
         }
     }
     /// <summary>
-    /// The signature lets this be wired as an event handler. It blocks until the dialog closes and
-    /// then disposes the feedback timer.
+    /// Opens on the page initialSection. It blocks until the dialog closes and then disposes the
+    /// feedback timer and the dialog.
     /// </summary>
-    private void Sound(object s, EventArgs e)
+    private void Sound(int initialSection)
     {
         var dialog = new SettingsWindow(Font);
         // refresh starts as a no-op, so run and the timer can call it before any page sets its
@@ -128,6 +128,7 @@ internal partial class RackWindow : Form
         string[] titles = { "Spectrum", "Matching", "Movement", "Hardware",
             "Output", "About", "Open / Quick", "Licensing" };
         SettingsPage page = new SettingsPage(scale);
+        dialog.Controls.Add(page);
         // The error message is shared by every page. Pages show it only while UtcNow is before
         // errorUntil, so it expires by itself.
         string actionError = "";
@@ -160,7 +161,7 @@ internal partial class RackWindow : Form
                 ForeColor = White, Bounds = new Rectangle(12, y, width, height), AutoSize = false };
             page.Controls.Add(l);
         };
-        // Starting at −1 makes the first showPage(0) build a page.
+        // Starting at −1 makes the first showPage build a page, whichever section it asks for.
         int shownSection = -1;
         Action<int> showPage = delegate(int section)
         {
@@ -504,8 +505,8 @@ internal partial class RackWindow : Form
             }
             finally { page.ResumeLayout(true); page.Invalidate(true); }
         };
-        // The tabs are created before showPage(0), because showPage sets Active on every entry of
-        // tabs.
+        // The tabs are created before the first showPage, because showPage sets Active on every
+        // entry of tabs.
         for (int tab = 0; tab < titles.Length; tab++)
         {
             int section = tab;
@@ -515,7 +516,7 @@ internal partial class RackWindow : Form
             tabs[tab].Click += delegate { showPage(section); };
             dialog.TabStrip.Controls.Add(tabs[tab]);
         }
-        showPage(0);
+        showPage(initialSection);
         Button close = new Button { Text = "×", Size = new Size(34, 34), BackColor = Color.Transparent, ForeColor = Silver, Font = new Font("Segoe UI", 12), Anchor = AnchorStyles.Top | AnchorStyles.Right, Margin = new Padding(0) };
         close.FlatAppearance.BorderSize = 0;
         close.Click += delegate { dialog.Close(); };
@@ -528,5 +529,6 @@ internal partial class RackWindow : Form
         // ShowDialog blocks here, and the timer keeps ticking through the dialog's message loop.
         dialog.ShowDialog(this);
         feedback.Dispose();
+        dialog.Dispose();
     }
 }

@@ -4,8 +4,8 @@
  * back into the deck. Five RackValue dials edit the selected band; the syncingDeck flag stops
  * their ValueChanged handlers from writing back while SyncDeckDynamics loads them. The
  * remembered-mode table keeps each band's cut or boost choice while its stage is off, using row 0
- * when stereo link is on. A tabbed settings dialog is rebuilt on each tab change, and TestPro and
- * ProSettingsTests check undo/redo and preset storage by throwing on the first failure.
+ * when stereo link is on. ShowSettings opens the tabbed settings dialog that Sound builds, and
+ * TestPro and ProSettingsTests check undo/redo and preset storage by throwing on the first failure.
  */
 using System;
 using System.Drawing;
@@ -258,122 +258,12 @@ internal partial class RackWindow : Form
         context.Items.Insert(1,new ToolStripMenuItem("Test signals…",null,(a,b)=>ShowTestSignals()));
     }
 
+    /// <summary>
+    /// Opens the settings dialog that Sound builds, on the page initialSection.
+    /// </summary>
     private void ShowSettings(string screenshot=null,int initialSection=0)
     {
-        SettingsWindow dialog=new SettingsWindow(scale);
-        // The timer is disposed by the using block and the dialog by the finally block, so both
-        // are released even if building the pages throws.
-        using(Timer refreshTimer=new Timer{Interval=150})
-            try
-            {
-                SettingsPage page=new SettingsPage(dialog){Bounds=new Rectangle(219,103,608,395)};
-                dialog.Controls.Add(page);
-                SettingsButton[] tabs=new SettingsButton[8];
-                string[] titles={"Analyser","Comparison","Workflow","Device","Output","About","Shortcuts","Licensing"};
-                Action refresh=()=>{};
-                string actionError="";DateTime errorUntil=DateTime.MinValue;
-                // Each button action runs through this wrapper. On an exception it keeps the
-                // message with a six-second expiry and calls AcceptDesktopSettings before
-                // refreshing.
-                Action<Action> run=action=>{try{actionError="";action();refresh();}catch(Exception error){actionError=error.Message;errorUntil=DateTime.UtcNow.AddSeconds(6);AcceptDesktopSettings();refresh();}};
-                Func<string,string,int,int,int,Action,SettingsButton> addButton=null;Action<string,int,int,int> label=null;Action<int> showPage=null;
-                addButton=delegate(string name,string text,int x,int y,int width,Action action)
-                {
-                    SettingsButton button=new SettingsButton{Name=name,Text=text,Bounds=new Rectangle(x,y,width,39),Font=dialog.Font};
-                    button.Click+=delegate{run(action);};page.Add(button);return button;
-                };
-                label=delegate(string text,int x,int y,int width)
-                {
-                    page.Add(new SettingsErrorLabel{Text=text,Bounds=new Rectangle(x,y,width,28),Font=dialog.Font});
-                };
-                int shownSection=-1;
-                showPage=delegate(int section)
-                {
-                    // shownSection starts at -1, so the first call always builds a page, and
-                    // clicking the tab that is already shown does not rebuild it.
-                    if(shownSection==section)return;shownSection=section;
-                    // The page is cleared and rebuilt from current state each time, so labels such
-                    // as the source and resolution captions show the values at the moment the tab
-                    // opens.
-                    for(int i=0;i<tabs.Length;i++)tabs[i].Visible=i==section;dialog.ActiveControl=tabs[section];page.Clear();
-                    if(section==0)
-                    {
-                        label("Native audio-thread analyser",24,118-96+page.Top,520);
-                        string[] resolution={"FAST · 1 LINE PER PIXEL","BALANCED · 2 LINES PER PIXEL","HIGH · 6 LINES PER PIXEL","MAXIMUM · FULL BLUR"},spids={"Fast","Balanced","High","Maximum"};
-                        string[] source={"OUTPUT ONLY","INPUT ONLY","PRE AND POST"},sids={"Output","Input","Both"};
-                        // The cycle moves to the next entry and wraps. An unknown stored value
-                        // gives IndexOf -1, so the caption falls back to entry 0 and the next
-                        // click stores entry (−1+1)%3=0, "Output".
-                        addButton("AnalyserSource","ANALYSED SIGNAL · "+source[Math.Max(0,Array.IndexOf(sids,DesktopAudioSettings.Current.Source))],24,156-96+page.Top,430,delegate{DesktopAudioSettings.Current.Source=sids[(Array.IndexOf(sids,DesktopAudioSettings.Current.Source)+1)%sids.Length];});
-                        addButton("AnalyserResolution","DRAWING RESOLUTION · "+resolution[Math.Max(0,Array.IndexOf(spids,DesktopAudioSettings.Current.Resolution))],24,205-96+page.Top,430,delegate{DesktopAudioSettings.Current.Resolution=spids[(Array.IndexOf(spids,DesktopAudioSettings.Current.Resolution)+1)%spids.Length];});
-                        addButton("AnalyserBack","BACK · PERSISTS VERSION 2 RESERVED CHANGING BANDS",24,267-96+page.Top,470,delegate{page.Add(new SettingsButton{Name="AnalyserBack",Text="WHEN ON, THE LINE DRAWS BEHIND THE CHANGING EQ",Enabled=false,Bounds=new Rectangle(508,205-96+page.Top,300,39),Font=dialog.Font});});
-                        label("REALTIME MEASUREMENT, NOT MIX ADVICE",508,254-96+page.Top,320);
-                        label("REALTIME SPECTRUM, NOT MIX ADVICE",24,316-96+page.Top,560);
-                        label("PROCESSING MODE IS STORED WITH A,B AND FLAT STATES",24,339-96+page.Top,560);
-                    }
-                    else if(section==1)
-                    {
-                        label("Per-output pink-noise gain match",24,118-96+page.Top,560);
-                        string[] offsets={"SAME LEVEL · 0.0 dB","NOTE: RMS LEVELS ARE NOT LOUDNESS","NOTE: PLAY PINK NOISE OR QUIET MUSIC"};
-                        for(int i=0;i<offsets.Length;i++) label(offsets[i],24,160+i*33-96+page.Top,560);
-                        // Toggles level match on the model and calls Changed, so the change goes
-                        // through the same path as other rack edits.
-                        addButton("MatchBypass","RMS MATCH · PER OUTPUT",24,266-96+page.Top,430,delegate{model.LevelMatch=!model.LevelMatch;Changed();});
-                    }
-                    else if(section==2)
-                    {
-                        addButton("QuickShortcuts","WAVES COMPATIBLE QUICK SHORTCUTS",30,156-96+page.Top,560,delegate{DesktopAudioSettings.Current.QuickControl=!DesktopAudioSettings.Current.QuickControl;});
-                        addButton("RememberPreset","COMPATIBLE CLEAR RECENT PRESET · DETAILED TRACK MEMORY WAITS FOR VERSION 2",30,210-96+page.Top,560,delegate{model.RememberedPreset=null;});
-                    }
-                    else if(section==3)
-                    {
-                        label("Device path",24,118-96+page.Top,560);label(audio==null?"NOT ATTACHED":audio.DeviceDisplayName+" · "+audio.DetectedGroupPairs+"/"+audio.ExpectedGroupPairs+" GROUP PAIRS",24,148-96+page.Top,560);
-                    }
-                    else if(section==4)
-                    {
-                        addButton("OutputTrim","OUTPUT TRIM",24,156-96+page.Top,430,delegate{model.OutputTrim=!model.OutputTrim;Changed();});
-                        label("EVERY PRESET, A/B STATE AND FLAT MEMBER USES THIS TRIM AS A SEPARATE OFFSET",24,205-96+page.Top,520);
-                        label("NOTE: USE HEADROOM FOR HIGH BOOSTS",24,256-96+page.Top,520);
-                    }
-                    else if(section==5)
-                    {
-                        label("73-band Forge and Velvet DSP",24,118-96+page.Top,520);label("FREQUENCY RESPONSE ARCHITECTURE BY LANBEDEX",24,146-96+page.Top,520);label("THIRD PARTY LICENCES BUNDLED WITH THE DISTRIBUTION:",24,188-96+page.Top,560);label("DOCUMENTATION · LT HARDWARE, ANTI DJ-ROCK AND ALEX MORGAN",24,213-96+page.Top,520);label("DOCUMENTATION · GCP STYLE AND FEATURE CONVENTIONS",24,238-96+page.Top,520);label("WAVES® AND WAVES GRAPHICAL EQUALIZER® ARE REGISTERED TRADEMARKS",24,268-96+page.Top,560);label("LANBEDEX IS NOT AFFILIATED WITH WAVES OR AUDIO POINT",24,295-96+page.Top,560);
-                    }
-                    else if(section==6)
-                    {
-                        string[] rows={"SPACE · ON/OFF","P · RMS MATCH","XYZ1 · FLAT","FACE CONTROLS · WAVES-STYLE DOUBLE CLICK RESET","ESC · CLOSE DIALOG","ENTER · APPLY VALUE","SHIFT · FINE GESTURE"};
-                        for(int i=0;i<rows.Length;i++) label(rows[i],24,122+i*27-96+page.Top,430);
-                    }
-                    else
-                    {
-                        // The file hint is added only when an engine is attached and its licence
-                        // is not operational.
-                        string suffix=audio==null||audio.LicenceOperational?"":"\r\n\r\nADD A BASE64 SIGNED FILE, RESTART OR RELOAD THIS VST, THEN REOPEN SETTINGS:\r\n"+Path.Combine(RackWindow.VersionDataDirectory,"Activation.n31");
-                        label(audio!=null&&audio.LicenceOperational?"LicenceLine0".ToUpperInvariant():"LICENCE REQUIRED/BYPASSED",24,132-96+page.Top,520);
-                        // The activation count shows 0 unless the settings report activation and
-                        // VerifySaved succeeds.
-                        int used=DesktopAudioSettings.Current.IsActivated&&DesktopAudioSettings.Current.VerifySaved()?DesktopAudioSettings.Current.UsedCount():0;
-                        label("EMAIL · "+DesktopAudioSettings.Current.Email+"\r\nPERSONAL · "+used+"/7 ACTIVATIONS \r\nTHIS COPY · "+DesktopAudioSettings.DeviceFingerprint+suffix,24,188-96+page.Top,520);
-                    }
-                };
-                for(int i=0;i<tabs.Length;i++)
-                {
-                    SettingsButton tab=new SettingsButton{Name="SettingsTab"+i,Text=titles[i].ToUpperInvariant(),Bounds=new Rectangle(18,96+i*52,170,48),Font=dialog.Font};
-                    int section=i;tab.Click+=delegate{showPage(section);};tabs[i]=tab;dialog.Controls.Add(tab);
-                }
-                SettingsButton close=new SettingsButton{Name="CloseSettings",Text="CLOSE",Bounds=new Rectangle(700,519,135,35),Font=dialog.Font};
-                close.Click+=delegate{dialog.Close();};dialog.Controls.Add(close);dialog.CancelButton=close;
-                // Scaling after all controls are added resizes their bounds together. The client
-                // size is then set from the 860×570 base using the same factor.
-                dialog.Scale(new SizeF(dialog.RackScale,dialog.RackScale));
-                dialog.ClientSize=new Size((int)Math.Round(860F*dialog.RackScale),(int)Math.Round(570F*dialog.RackScale));
-                // Pages 3 and 5 hold only fixed text, so the periodic refresh skips them.
-                refreshTimer.Tick+=delegate{if(page.Section!=3&&page.Section!=5)refresh();};
-                // ShowDialog blocks until the dialog closes. Only then is the timer stopped,
-                // preferences saved and the rack repainted.
-                showPage(initialSection);refreshTimer.Start();dialog.ShowDialog(this);refreshTimer.Stop();SaveDesktopPreferences();Invalidate();
-            }
-            finally{if(dialog!=null)dialog.Dispose();}
+        Sound(initialSection);
     }
 
     internal void TestPro()
