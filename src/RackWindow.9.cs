@@ -408,7 +408,7 @@ internal partial class RackWindow : Form {
         try
         {
             DesktopIntegration.EnsureDefaultPreferences();
-            using (RegistryKey key=Registry.CurrentUser.OpenSubKey("Software\\Native31\\Desktop"))
+            using (RegistryKey key=Registry.CurrentUser.OpenSubKey(DesktopIntegration.PreferencesKey))
             if (key!=null)
             {
                 analyserMode=Math.Max(0,Math.Min(3,Convert.ToInt32(key.GetValue("AnalyserMode",2)))); averageMs=Math.Max(100,Math.Min(1500,Convert.ToInt32(key.GetValue("AverageMs",400)))); analyserHold=Convert.ToInt32(key.GetValue("PeakHold",0))!=0;
@@ -428,7 +428,7 @@ internal partial class RackWindow : Form {
         if (selected == null) return;
         try
         {
-            using (RegistryKey key=Registry.CurrentUser.CreateSubKey("Software\\Native31\\Desktop"))
+            using (RegistryKey key=Registry.CurrentUser.CreateSubKey(DesktopIntegration.PreferencesKey))
             {
                 key.SetValue("AnalyserMode",analyserMode); key.SetValue("AverageMs",averageMs); key.SetValue("PeakHold",analyserHold?1:0);
                 key.SetValue("ParametricMode",parametricMode?1:0); key.SetValue("SlopeSnap",slopeSnap?1:0); key.SetValue("SnapPeaks",snapPeaks?1:0);
