@@ -60,7 +60,7 @@ internal static class Program
     Console.Error.WriteLine(ex);
     // The directory is created first. The file holds the message, a newline, then the full
     // exception text.
-    try{string dir=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),@"Syrono");Directory.CreateDirectory(dir);File.WriteAllText(Path.Combine(dir,"LastSetupError.txt"),ex.Message+Environment.NewLine+ex);}catch{}
+    try{string dir=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),@"Native31");Directory.CreateDirectory(dir);File.WriteAllText(Path.Combine(dir,"LastSetupError.txt"),ex.Message+Environment.NewLine+ex);}catch{}
     Environment.ExitCode=1;
    }
    return;
