@@ -67,7 +67,8 @@ public class LoudnessTests : IDisposable
         {
             session.Start();
             Feed(session, 20, double.NegativeInfinity, double.NegativeInfinity);
-            Assert.Equal(double.NegativeInfinity, session.Tracks[1].Momentary);
+            Feed(session, 20, -75, -75);
+            Assert.Equal(double.NegativeInfinity, session.Tracks[1].Integrated);
             Feed(session, 20, -50, -50);
             Feed(session, 300, -23, -23);
             Assert.Equal(-23, session.Tracks[1].Integrated, 1);
@@ -80,8 +81,12 @@ public class LoudnessTests : IDisposable
         using (LoudnessSession session = new LoudnessSession(settings))
         {
             session.Start();
-            for (int cycle = 0; cycle < 2; cycle++) { Feed(session, 300, -20, -20); Feed(session, 300, -30, -30); }
-            Assert.Equal(10, session.Tracks[1].Range, 3);
+            // The -50 passage falls below the relative gate and the short -10 burst above the 95th
+            // percentile, so the range is that of the -35 and -20 passages.
+            foreach (int[] part in new[] { new[] { 300, -50 }, new[] { 300, -35 }, new[] { 150, -20 }, new[] { 20, -10 },
+                new[] { 130, -20 }, new[] { 300, -35 }, new[] { 300, -20 } })
+                Feed(session, part[0], part[1], part[1]);
+            Assert.Equal(15, session.Tracks[1].Range, 3);
         }
     }
 
