@@ -22,8 +22,9 @@
  * The session is Incomplete until the engine's reply names its generation, and Connected while
  * the engine tick is at most 500 ms old. Poll takes the blocks published since the last poll (the
  * latest 64 if more) into Tracks[0] (input) and Tracks[1] (output) while Running, and drops them
- * while paused. The constructor rejects an existing file of another size; Poll throws InvalidDataException when the header is not this magic and version,
- * or when the block count is negative or a block holds a negative, NaN or infinite value.
+ * while paused. The constructor rejects an existing file of another size; Poll throws
+ * InvalidDataException when the header is not this magic and version, or when the block count is
+ * negative or a block holds a negative, NaN or infinite value.
  */
 using System;
 using System.IO;
