@@ -258,7 +258,8 @@ sealed class RackValue : Control
     /// </summary>
     void DrawKnob(Graphics g, int bottom, Color accent)
     {
-        float radius = Math.Min(Width, bottom) / 2f - 6;
+        // The margin leaves room for the track's width, so the ring is never cut at the top.
+        float radius = Math.Min(Width, bottom) * .42f;
         if (radius < 4) return;
         float x = Width / 2f, y = bottom / 2f + DialOffset, width = Math.Max(2, radius * .12f);
         float sweep = (float)(270 * Position(current));
