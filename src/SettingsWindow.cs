@@ -19,12 +19,12 @@ sealed class SettingsWindow : Form
     {
         Name = "QurvatureSettings"; Text = "Qurvature · Settings";
         FormBorderStyle = FormBorderStyle.None; StartPosition = FormStartPosition.CenterParent;
-        ShowInTaskbar = false; AutoScaleMode = AutoScaleMode.None; KeyPreview = true;
+        ShowInTaskbar = false; AutoScaleMode = AutoScaleMode.None;
         BackColor = Color.FromArgb(31,34,34); ForeColor = RackWindow.Cyan; Font = font;
         RackScale = font.SizeInPoints / 10f;
         // The tabs sit edge to edge, so eight 72-wide tabs fill the strip and leave the top right
         // corner free.
-        strip = new FlowLayoutPanel { Name = "SettingsTabs", WrapContents = false, Margin = Padding.Empty,
+        strip = new FlowLayoutPanel { Name = "SettingsTabs", WrapContents = false,
             Bounds = Scaled(new Rectangle(Inset, Inset, 576, StripHeight)) };
         strip.ControlAdded += delegate(object sender, ControlEventArgs e)
         {
