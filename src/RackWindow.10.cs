@@ -221,6 +221,60 @@ internal partial class RackWindow : Form
     /// </summary>
     double KnobLow(int knob) { return knob == 2 ? -BandGainRange : KnobMinimum[knob]; }
     double KnobHigh(int knob) { return knob == 2 ? BandGainRange : KnobMaximum[knob]; }
+    /// <summary>
+    /// 0 at low and 1 at high on a log scale, so √(low·high) gives 0.5.
+    /// </summary>
+    static double LogPosition(double value, double low, double high) { return Math.Log(value / low) / Math.Log(high / low); }
+    /// <summary>
+    /// The frequency and Q knobs (0, 1, 3, 4) are logarithmic and the others linear, so knob 0
+    /// puts 1410 Hz at about 0.651 and knob 2 puts 0 dB at 0.5.
+    /// </summary>
+    double KnobPosition(int knob, double value) { return knob == 0 || knob == 1 || knob == 3 || knob == 4 ? LogPosition(value, KnobLow(knob), KnobHigh(knob)) : (value - KnobLow(knob)) / (KnobHigh(knob) - KnobLow(knob)); }
+    /// <summary>
+    /// Knobs 1 to 3 read the selected band on the edited channel; 10 and 11 hold nothing and read 0.
+    /// </summary>
+    double KnobValue(int knob)
+    {
+        switch (knob)
+        {
+            case 0: return model.HPFrequency; case 1: return Frequencies[selected]; case 2: return Gains[selected]; case 3: return Qs[selected];
+            case 4: return model.LPFrequency; case 5: return model.Preamp; case 6: return model.HPSlope; case 7: return model.LPSlope;
+            case 8: return model.WarmthDrive; case 9: return model.WarmthTone; case 12: return model.WarmthMix; default: return 0;
+        }
+    }
+    /// <summary>
+    /// Band frequency and gain go through SetBandFrequency and SetBandGain, which keep the selected
+    /// group within its limits. Slopes go through AdjustSlope, where snap allows the detents. Q is
+    /// kept to the two decimals its readout shows, and the other knobs are clamped to their range.
+    /// Every change ends in Changed.
+    /// </summary>
+    void SetKnob(int knob, double value, bool snap)
+    {
+        if (knob == 1) SetBandFrequency(value);
+        else if (knob == 2) SetBandGain(value);
+        else if (knob == 6) model.HPSlope = AdjustSlope(value, snap);
+        else if (knob == 7) model.LPSlope = AdjustSlope(value, snap);
+        else
+        {
+            value = Clamp(value, KnobLow(knob), KnobHigh(knob));
+            if (knob == 0) model.HPFrequency = value; else if (knob == 3) Qs[selected] = Math.Round(value, 2); else if (knob == 4) model.LPFrequency = value;
+            else if (knob == 5) model.Preamp = value; else if (knob == 8) model.WarmthDrive = value; else if (knob == 9) model.WarmthTone = value; else if (knob == 12) model.WarmthMix = value;
+        }
+        Changed();
+    }
+    /// <summary>
+    /// The knob under a point in source-layout coordinates, or -1. Each top-row knob answers on its
+    /// readout and on a 104 × 105 dial face from y 717, as RowTwoWarmthKnob does for 8, 9 and 12.
+    /// </summary>
+    int Knob(PointF p)
+    {
+        for (int knob = 0; knob < 8; knob++)
+        {
+            RectangleF readout = ValueReadout(knob); float x = readout.X + readout.Width / 2;
+            if (readout.Contains(p) || Hit(p, x - 52, 717, 104, 105)) return knob;
+        }
+        return RowTwoWarmthKnob(p);
+    }
     void DrawFaderRangeLabels(Graphics g)
     {
         // Nothing is drawn at ±12. For 18 or 24 both label strips are repainted and +range, 0 and

@@ -190,6 +190,11 @@ internal partial class RackWindow : Form {
   /// </summary>
   private static string PreciseHz(double hz) { return hz >= 1000 ? (hz / 1000.0).ToString("0.000", CultureInfo.InvariantCulture) + " kHz" : hz.ToString("0.0", CultureInfo.InvariantCulture) + " Hz"; }
   /// <summary>
+  /// The short readout form: 63 gives "63 Hz", 1500 gives "1.5 kHz" and 12500 "12.5 kHz", with up
+  /// to one decimal in Hz and two in kHz.
+  /// </summary>
+  private static string Hz(double hz) { return hz >= 1000 ? (hz / 1000.0).ToString("0.##", CultureInfo.InvariantCulture) + " kHz" : hz.ToString("0.#", CultureInfo.InvariantCulture) + " Hz"; }
+  /// <summary>
   /// Shows the allowed frequency range only while dragging or until boundaryUntil. The edge named
   /// by boundaryHit (-1 lower, 1 upper) is drawn gold and thicker until limitUntil, and the label's
   /// X is capped at 1180 so it stays on the graph.
