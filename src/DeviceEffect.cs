@@ -265,13 +265,13 @@ internal sealed class DeviceEffect : IDisposable
     private const uint ProMagic = 0x3645334E;
     /// <summary>
     /// Self-check of the band wire. It builds an instance without running the constructor, so no
-    /// mutex or settings file exists, and points bandView at an anonymous 64-byte mapping whose
-    /// reply fields the test writes itself.
+    /// mutex or settings file exists, and points bandView at a 64-byte mapping of its own, under a
+    /// fresh name, whose reply fields the test writes itself.
     /// </summary>
     internal static void TestBandMeterWire()
     {
         using (var map = MemoryMappedFiles.MemoryMappedFile.CreateNew(
-            null, 64))
+            "Local\\Native31.BandMeterTest." + Guid.NewGuid().ToString("N"), 64))
         using (var view = map.CreateViewAccessor())
         {
             var effect = (DeviceEffect)System.Runtime.Serialization
