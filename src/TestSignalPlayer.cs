@@ -95,11 +95,6 @@ sealed class TestSignalPlayer
     internal sealed class Generator : ISampleProvider
     {
         /// <summary>
-        /// The 31 band centres, the same as Engine.Frequencies, for the stepped sweep and the multitone.
-        /// </summary>
-        internal static readonly double[] Bands = { 20, 25, 31.5, 40, 50, 63, 80, 100, 125, 160, 200, 250, 315, 400, 500, 630,
-            800, 1000, 1250, 1600, 2000, 2500, 3150, 4000, 5000, 6300, 8000, 10000, 12500, 16000, 20000 };
-        /// <summary>
         /// Brings Pink, whose RMS is 1.72 for white noise spread evenly over -1 to 1, to an RMS of
         /// a quarter of the ceiling, so that it is seldom clipped at the ceiling.
         /// </summary>
@@ -159,7 +154,7 @@ sealed class TestSignalPlayer
                 {
                     case 1: x = Tone(s.Frequency * Math.Pow(s.End / s.Frequency, progress)); break;
                     case 2: x = Tone(s.Frequency + (s.End - s.Frequency) * progress); break;
-                    case 3: x = Tone(Bands[(int)(position * Bands.Length / length)]); break;
+                    case 3: x = Tone(Engine.Frequencies[(int)(position * Engine.Frequencies.Length / length)]); break;
                     case 4: x = Math.Max(-1, Math.Min(1, Pink() * PinkScale)); break;
                     case 5: x = random.NextDouble() * 2 - 1; break;
                     case 6:
@@ -174,7 +169,7 @@ sealed class TestSignalPlayer
                         for (int i = 0; i < tones.Length; i++)
                         {
                             x += Math.Sin(tones[i]) / tones.Length;
-                            tones[i] = (tones[i] + 2 * Math.PI * Bands[i] / rate) % (2 * Math.PI);
+                            tones[i] = (tones[i] + 2 * Math.PI * Engine.Frequencies[i] / rate) % (2 * Math.PI);
                         }
                         break;
                     default: x = Tone(s.Frequency); break;

@@ -5,14 +5,16 @@ using System.Security.Cryptography;
 using System.Threading;
 using Xunit;
 
-// The tests share the machine's licence store, so they run one at a time in this one class, and
-// each begins from a fresh store.
-public class LicensingTests
+// The tests share the machine's licence store, so they run one at a time in this one class; each
+// begins from a fresh store and removes it at the end, so that the next start begins a trial.
+public class LicensingTests : IDisposable
 {
     static readonly string Store = Path.Combine(WindowsLicenseStore.Folder, "Licence.txt");
     static readonly string Certificate = Path.Combine(WindowsLicenseStore.Folder, "AudioCertificate.txt");
 
-    public LicensingTests()
+    public LicensingTests() { Dispose(); }
+
+    public void Dispose()
     {
         if (Directory.Exists(WindowsLicenseStore.Folder)) Directory.Delete(WindowsLicenseStore.Folder, true);
     }

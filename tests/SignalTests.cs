@@ -80,7 +80,7 @@ public class SignalTests
         float[] sweep = Render(new TestSignal { Mode = 3, Seconds = 31, Level = -6 }, 40);
         Assert.Equal(31 * 2 * Rate, sweep.Length);
         for (int band = 0; band < 31; band++)
-            Assert.InRange(Hz(sweep, band + 0.1, band + 0.9) / TestSignalPlayer.Generator.Bands[band], 0.999, 1.001);
+            Assert.InRange(Hz(sweep, band + 0.1, band + 0.9) / Engine.Frequencies[band], 0.999, 1.001);
     }
 
     [Fact]
