@@ -7,6 +7,7 @@ using Xunit;
 
 // The tests share the machine's licence store, so they run one at a time in this one class; each
 // begins from a fresh store and removes it at the end, so that the next start begins a trial.
+[Collection("licence store")]
 public class LicensingTests : IDisposable
 {
     static readonly string Store = Path.Combine(WindowsLicenseStore.Folder, "Licence.txt");
@@ -57,16 +58,11 @@ public class LicensingTests : IDisposable
     }
 
     [Fact]
-    public void PublishReplacesTheCertificateWhole()
+    public void PrepareLicensingPublishesTheCertificateWhole()
     {
         Directory.CreateDirectory(WindowsLicenseStore.Folder);
         File.WriteAllText(Certificate, new string('x', 4096));
-        // As --prepare-licensing does it: Open and Publish under the store's lock.
-        using (WindowsLicenseStore.Acquire())
-        {
-            LicensingService service = LicensingService.Open();
-            AudioLicenseCertificate.Publish(service.AudioCertificate());
-        }
+        Assert.Equal(0, Controller.Run("--prepare-licensing").Code);
         string[] lines = File.ReadAllLines(Certificate);
         Assert.Equal("InstallationId=" + MachineInstallation.Id, lines[0]);
         Assert.Equal("Allowed=1", lines[1]);

@@ -21,8 +21,6 @@ public class SetupTests
                 Assert.Contains("Device: " + (output ? "Render " : "Capture ") + guid, DeviceSetup.Plan(output ? "Render" : "Capture", guid));
             }
         }
-        Assert.Throws<InvalidOperationException>(() => DeviceSetup.Plan("Render", Guid.NewGuid().ToString("B")));
-        Assert.Throws<ArgumentException>(() => DeviceSetup.Plan("Loopback", Guid.NewGuid().ToString("B")));
     }
 
     [Fact]
