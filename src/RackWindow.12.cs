@@ -519,6 +519,7 @@ internal partial class RackWindow : Form
         showPage(initialSection);
         Button close = new Button { Text = "×", Size = new Size(34, 34), BackColor = Color.Transparent, ForeColor = Silver, Font = new Font("Segoe UI", 12), Anchor = AnchorStyles.Top | AnchorStyles.Right, Margin = new Padding(0) };
         close.FlatAppearance.BorderSize = 0;
+        close.Location = new Point(dialog.ClientSize.Width - close.Width - (int)(12 * dialog.RackScale), (int)(12 * dialog.RackScale));
         close.Click += delegate { dialog.Close(); };
         dialog.Controls.Add(close);
         // Each 300 ms tick calls the current page's refresh, so an error disappears within one
