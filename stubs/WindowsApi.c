@@ -4,14 +4,18 @@
  * shell32.dll), exporting only those functions. Library loading maps onto dlopen, dlsym and
  * dlclose; MoveFileEx renames; GetSystemFirmwareTable reports no table, so the installation ID
  * comes from the registry's MachineGuid; the token calls succeed and leave the last error 0.
- * Hotkeys, icons, mouse capture and window messages have no Windows desktop behind them here, so
- * those calls report success and do nothing. Strings come as UTF-16.
+ * Hotkeys, icons and mouse capture have no Windows desktop behind them here, so those calls report
+ * success and do nothing; the one window message the code sends, a press on the caption, moves the
+ * window with the pointer through the X server until the button is released, as Windows does.
+ * Strings come as UTF-16.
  */
+#include <X11/Xlib.h>
 #include <dlfcn.h>
 #include <errno.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
+#include <unistd.h>
 
 typedef int32_t BOOL;
 typedef uint16_t wchar;
@@ -93,7 +97,36 @@ BOOL RegisterHotKey(void *window, int32_t id, uint32_t modifiers, uint32_t key) 
 BOOL UnregisterHotKey(void *window, int32_t id) { (void)window; (void)id; return 1; }
 BOOL DestroyIcon(void *icon) { (void)icon; return 1; }
 BOOL ReleaseCapture(void) { return 1; }
-intptr_t SendMessage(void *window, int32_t message, intptr_t w, intptr_t l) { (void)window; (void)message; (void)w; (void)l; return 0; }
+static int ignore_error(Display *display, XErrorEvent *error) { (void)display; (void)error; return 0; }
+/* WM_NCLBUTTONDOWN on HTCAPTION: the window's top-level X window follows the pointer while the
+   left button is held. */
+intptr_t SendMessage(void *window, int32_t message, intptr_t w, intptr_t l)
+{
+    (void)l;
+    Display *display;
+    if (message != 0xA1 || w != 2 || (display = XOpenDisplay(NULL)) == NULL) return 0;
+    XSetErrorHandler(ignore_error);
+    Window top = (Window)window, root, parent, child, *children;
+    unsigned count, mask;
+    while (XQueryTree(display, top, &root, &parent, &children, &count)) {
+        if (children) XFree(children);
+        if (parent == root) break;
+        top = parent;
+    }
+    XWindowAttributes start;
+    int x, y, window_x, window_y;
+    if (XGetWindowAttributes(display, top, &start) &&
+        XQueryPointer(display, root, &root, &child, &x, &y, &window_x, &window_y, &mask)) {
+        int from_x = x, from_y = y;
+        while (XQueryPointer(display, root, &root, &child, &x, &y, &window_x, &window_y, &mask) && (mask & Button1Mask)) {
+            XMoveWindow(display, top, start.x + x - from_x, start.y + y - from_y);
+            XFlush(display);
+            usleep(10000);
+        }
+    }
+    XCloseDisplay(display);
+    return 0;
+}
 int16_t GetAsyncKeyState(int32_t key) { (void)key; return 0; }
 /* There are no GDI or USER objects to count. */
 int32_t GetGuiResources(void *process, int32_t flags) { (void)process; (void)flags; return 0; }
