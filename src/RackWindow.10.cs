@@ -245,6 +245,10 @@ internal partial class RackWindow : Form
     /// </summary>
     double KnobPosition(int knob, double value) { return knob == 0 || knob == 1 || knob == 3 || knob == 4 ? LogPosition(value, KnobLow(knob), KnobHigh(knob)) : (value - KnobLow(knob)) / (KnobHigh(knob) - KnobLow(knob)); }
     /// <summary>
+    /// The inverse of KnobPosition: the value at position, held to 0..1, on the knob's scale.
+    /// </summary>
+    double KnobAt(int knob, double position) { position = Clamp(position, 0, 1); double low = KnobLow(knob), high = KnobHigh(knob); return knob == 0 || knob == 1 || knob == 3 || knob == 4 ? low * Math.Pow(high / low, position) : low + (high - low) * position; }
+    /// <summary>
     /// Knobs 1 to 3 read the selected band on the edited channel; 10 and 11 hold nothing and read 0.
     /// </summary>
     double KnobValue(int knob)

@@ -168,6 +168,105 @@ internal partial class RackWindow : Form {
   }
   protected override void OnKeyUp(KeyEventArgs e) { if (e.KeyCode == Keys.A) StopAudition(); base.OnKeyUp(e); }
   /// <summary>
+  /// Every button goes to the advanced and feature handlers first; a left press then tries the pro
+  /// row, the control deck, the channel buttons and the readouts, then the header, the meter reset,
+  /// the cut and stereo-link switches, and starts a drag on the graph, a fader or a knob. A left
+  /// press anywhere else in the top strip drags the window.
+  /// </summary>
+  protected override void OnMouseDown(MouseEventArgs e) {
+    base.OnMouseDown(e);
+    // The module under the press is kept, so a captured drag stays in that module's layout.
+    pointerModule = ModuleAt(new PointF((e.X - ox) / scale, (e.Y - oy) / scale)); PointF p = Local(e.Location);
+    if (AdvancedMouseDown(e, p) || FeatureMouseDown(e, p) || e.Button != MouseButtons.Left) return;
+    if (ProClick(p) || ControlDeckClick(p) || ChannelClick(p) || EditReadoutAt(p)) return;
+    bool graph = Hit(p, 112, 117, 1305, 205);
+    if (Hit(p, 504, 29, 118, 40) || Hit(p, 625, 29, 122, 40)) { bool flow = p.X >= 625; if (flow != output) { output = flow; Devices(); } }
+    else if (Hit(p, 1383, 29, 192, 40)) Hook();
+    else if (Hit(p, 1470, 1048, 130, 25)) ResetGainMeters();
+    else if (Hit(p, 415, 619, 53, 31)) { model.HPEnabled = !model.HPEnabled; Changed(); }
+    else if (Hit(p, 1357, 619, 53, 31)) { model.LPEnabled = !model.LPEnabled; Changed(); }
+    else if (Hit(p, 154, 646, 53, 31)) { model.StereoLink = !model.StereoLink; Changed(); }
+    else if (graph || Fader(p) >= 0 || Knob(p) >= 0) {
+      // FeatureMouseDown has already selected the band under a graph or fader press. The drag is
+      // one edit gesture, so it makes a single undo step; a fader takes the gain under the pointer
+      // at once.
+      dragging = true; drag = Knob(p); lastGraphBand = graph ? selected : -1; dragStart = p; dragFrequency = Frequencies[selected];
+      dragValue = drag >= 0 ? KnobPosition(drag, KnobValue(drag)) : Gains[selected]; BeginEditGesture(); Capture = true;
+      if (drag < 0 && !graph) SetKnob(2, (479 - p.Y) * BandGainRange / 78.0, true);
+    }
+    else if (p.Y < 95) { ReleaseCapture(); SendMessage(Handle, 0xA1, new IntPtr(2), IntPtr.Zero); }
+  }
+  /// <summary>
+  /// A graph dot moves by the pointer's travel: along the zoomed log scale for frequency, which
+  /// may snap to a peak, and 94 units per band gain range for gain. A knob turns its whole scale
+  /// in 200 units of vertical travel, and a fader follows the pointer.
+  /// </summary>
+  protected override void OnMouseMove(MouseEventArgs e) {
+    base.OnMouseMove(e);
+    PointF p = Local(e.Location);
+    if (FeatureMouseMove(p) || !dragging) return;
+    if (lastGraphBand >= 0) { SetBandFrequency(SnapFrequency(dragFrequency * Math.Pow(zoomHigh / zoomLow, (p.X - dragStart.X) / 1305.0))); SetKnob(2, dragValue + (dragStart.Y - p.Y) * BandGainRange / 94.0, true); }
+    else if (drag >= 0) SetKnob(drag, KnobAt(drag, dragValue + (dragStart.Y - p.Y) / 200.0), true);
+    else SetKnob(2, (479 - p.Y) * BandGainRange / 78.0, true);
+  }
+  /// <summary>
+  /// Ends any drag. The right button's release opens the slope menu over a slope knob and the
+  /// window's menu anywhere else.
+  /// </summary>
+  protected override void OnMouseUp(MouseEventArgs e) {
+    base.OnMouseUp(e);
+    PointF p = Local(e.Location);
+    if (AdvancedMouseUp(p)) return;
+    FeatureMouseUp();
+    if (dragging) { dragging = false; drag = lastGraphBand = -1; EndEditGesture(); }
+    Capture = false;
+    if (e.Button == MouseButtons.Right) { int knob = Knob(p); if (knob == 6 || knob == 7) SlopeMenu(knob == 6, e.Location); else context.Show(this, e.Location); }
+  }
+  /// <summary>
+  /// One notch scrolls a slope by one step and turns any other knob 1/200 of its scale, as one unit
+  /// of drag does; over a fader it turns that band's gain.
+  /// </summary>
+  protected override void OnMouseWheel(MouseEventArgs e) {
+    base.OnMouseWheel(e);
+    PointF p = Local(e.Location);
+    if (AdvancedWheel(e, p)) return;
+    int knob = Knob(p), band = Fader(p);
+    if (knob < 0 && band >= 0) { SelectBand(band, false); knob = 2; }
+    if (knob == 6 || knob == 7) ScrollSlope(knob, e.Delta / 120.0);
+    else if (knob >= 0) SetKnob(knob, KnobAt(knob, KnobPosition(knob, KnobValue(knob)) + e.Delta / 120.0 / 200), true);
+  }
+  protected override void OnMouseDoubleClick(MouseEventArgs e) { base.OnMouseDoubleClick(e); if (e.Button == MouseButtons.Left) EditFrequencyLabel(Local(e.Location)); }
+  /// <summary>
+  /// Keys left by the inline fields, undo and redo and the feature keys, and not typed into a list
+  /// or the readout editor: Up and Down step the selected gain by 0.5 dB, Right and Left select the
+  /// next or previous band on screen, R and L the channel, Escape stops any audition or listen and
+  /// Ctrl+0 resets the graph zoom.
+  /// </summary>
+  protected override void OnKeyDown(KeyEventArgs e) {
+    base.OnKeyDown(e);
+    if (DynamicFieldKey(e) || ProKey(e) || FeatureKeyDown(e) || device.Focused || preset.Focused || rackValueEditor != null && rackValueEditor.Focused) return;
+    if (e.KeyCode == Keys.Up || e.KeyCode == Keys.Down) SetKnob(2, Gains[selected] + (e.KeyCode == Keys.Up ? .5 : -.5), true);
+    else if (e.KeyCode == Keys.Right || e.KeyCode == Keys.Left) SelectBand(BandAtSlot(Array.IndexOf(DisplayBandOrder(), selected) + (e.KeyCode == Keys.Right ? 1 : -1)), false);
+    else if (e.KeyCode == Keys.R || e.KeyCode == Keys.L) SelectChannel(e.KeyCode == Keys.R ? 1 : 0);
+    else if (e.KeyCode == Keys.Escape) StopAudition();
+    else if (e.Control && e.KeyCode == Keys.D0) ResetZoom();
+  }
+  /// <summary>
+  /// The controller shortcut arrives as WM_HOTKEY with the id DesktopIntegration registers it
+  /// under.
+  /// </summary>
+  protected override void WndProc(ref Message m) { if (m.Msg == 0x0312 && m.WParam.ToInt64() == 0x5145) RestoreRack(); base.WndProc(ref m); }
+  /// <summary>
+  /// Painting stops before the controls are disposed, and the bitmaps and the controls' fonts are
+  /// freed after them.
+  /// </summary>
+  protected override void Dispose(bool disposing) {
+    renderingDisposed = true; base.Dispose(disposing);
+    if (!disposing) return;
+    if (skin != null) skin.Dispose(); if (rackEarMaterial != null) rackEarMaterial.Dispose();
+    foreach (Font font in controlFonts.Values) font.Dispose(); controlFonts.Clear();
+  }
+  /// <summary>
   /// Distances are in graph pixels: the log ratio of two frequencies times 1305 over the log of the
   /// zoom span. A new peak is captured within 8 px, but a held peak is released only beyond 14 px,
   /// which gives hysteresis. With a 20 Hz–20 kHz zoom, 1007 against 1005 is about 0.38 px, so it
