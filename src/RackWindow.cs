@@ -232,7 +232,7 @@ partial class RackWindow : Form {
   InputMonitor inputMonitor;
   LicensingService licensing;
   string licencePublishError;
-  TextBox rackValueEditor=new TextBox();
+  TextBox rackValueEditor;
   /// <summary>
   /// Clears both stacks and captures the current state as the baseline the next edit is compared
   /// against.

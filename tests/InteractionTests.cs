@@ -1,8 +1,9 @@
 using System.Linq;
+using System.Reflection;
 using Xunit;
 
 // The main window's self-tests of its mouse, wheel and keyboard input and of its desktop side, run
-// as a user runs them.
+// as a user runs them, and its readouts' own check, which no mode runs.
 public class InteractionTests
 {
     [Fact]
@@ -19,5 +20,15 @@ public class InteractionTests
         var run = Controller.Run("--desktop-test");
         Assert.Equal(0, run.Code);
         Assert.StartsWith("PASS: tray lifecycle", run.Output);
+    }
+
+    [Fact]
+    public void AClickOnEachReadoutOpensItsEditor()
+    {
+        using (var form = new RackWindow(true))
+        {
+            form.Show();
+            typeof(RackWindow).GetMethod("TestInlineReadouts", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, null);
+        }
     }
 }
