@@ -5,7 +5,9 @@
  * shared timer, which keeps audition alive while its key is held and refreshes the peak list that
  * SnapFrequency reads during drags. The Feature* mouse and key handlers return true when they
  * consume an event, so the caller skips its own handling. Selection lives in the 31-entry
- * bandSelection array, with selected as the primary band.
+ * bandSelection array, with selected as the primary band. The window's mouse, wheel and key
+ * overrides, which call those handlers, sit here too: they map pixels to design space through
+ * Local and try the handlers of every part in turn.
  */
 using System;
 using System.Collections.Generic;
@@ -168,10 +170,10 @@ internal partial class RackWindow : Form {
   }
   protected override void OnKeyUp(KeyEventArgs e) { if (e.KeyCode == Keys.A) StopAudition(); base.OnKeyUp(e); }
   /// <summary>
-  /// Every button goes to the advanced and feature handlers first; a left press then tries the pro
-  /// row, the control deck, the channel buttons and the readouts, then the header, the meter reset,
-  /// the cut and stereo-link switches, and starts a drag on the graph, a fader or a knob. A left
-  /// press anywhere else in the top strip drags the window.
+  /// A press of any button goes to the advanced and feature handlers first; a left press then tries
+  /// the pro row, the control deck, the channel buttons and the readouts, then the header, the meter
+  /// reset, the cut and stereo-link switches, and starts a drag on the graph, a fader or a knob. A
+  /// left press anywhere else in the top strip drags the window.
   /// </summary>
   protected override void OnMouseDown(MouseEventArgs e) {
     base.OnMouseDown(e);
