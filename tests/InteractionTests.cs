@@ -3,7 +3,10 @@ using System.Reflection;
 using Xunit;
 
 // The main window's self-tests of its mouse, wheel and keyboard input and of its desktop side, run
-// as a user runs them, and its readouts' own check, which no mode runs.
+// as a user runs them, and its readouts' own check, which no mode runs. They share ProgramTests'
+// collection, so this process never has windows on two threads at once: Mono's Windows Forms hangs
+// on that.
+[Collection("licence store")]
 public class InteractionTests
 {
     [Fact]
