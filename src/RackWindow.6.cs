@@ -155,6 +155,7 @@ internal partial class RackWindow : Form {
         TestFeatureEdits();
         TestBandFrequencyEntry();
         TestChannelControls();
+        TestInlineReadouts();
         TestNeighbourLimits();
         // For knob k, its low limit must map to 0, its high limit to 1 and scaleMidpoints[k] to
         // exactly 0.5, within 1e-8.
