@@ -35,6 +35,9 @@ internal partial class RackWindow : Form {
  /// </summary>
  double zoomLow=20, zoomHigh=30000;
  float[] truePeakHold=new float[2], truePeakCurrent=new float[2];
+ /// <summary>
+ /// Both lists are used as stacks, with the newest snapshot at the end.
+ /// </summary>
  readonly List<EditSnapshot> undoEdits=new List<EditSnapshot>(), redoEdits=new List<EditSnapshot>();
  DateTime sessionDue=DateTime.MaxValue, lastAnalyzerTick=DateTime.UtcNow;
  int analyserMode=2, averageMs=400;

@@ -212,9 +212,6 @@ partial class RackWindow : Form {
   /// </summary>
   DynamicBand SelectedDynamics { get{ return (channel==1 && !model.StereoLink ? model.RightDynamic : model.Dynamic)[selected]; } }
   bool syncingDeck, historyRestoring, editGesture, gestureRecorded, proReady;
-  /// <summary>
-  /// Both lists are used as stacks, with the newest snapshot at the end.
-  /// </summary>
   EditSnapshot lastEdit;
   PresetLibrary library; string currentSession;
   bool analyserHold;
