@@ -250,6 +250,8 @@ internal partial class RackWindow : Form {
         if (audio == null) { model = session == null ? new EqSettings() : session.Current.Clone(); if (session != null) bypassed = session.Bypass; }
         if (session != null) { if (audio != null) model.GainRange = Math.Max(model.GainRange, session.Current.GainRange); bankA = session.A.Clone(); bankB = session.B.Clone(); bankIsB = session.BankB; selected = session.Selected; channel = model.StereoLink ? 0 : session.Channel; }
         else { bankA = model.Clone(); bankB = model.Clone(); bankIsB = false; }
+        // The group is the restored band alone, as SelectBand leaves it.
+        Array.Clear(bandSelection, 0, 31); bandSelection[selected] = true;
         UpdateResponse(); RefreshPresetList();
     }
 

@@ -180,8 +180,10 @@ internal partial class RackWindow : Form
         ButtonFace(g,"SAVE",451,1103,78,34,false); ButtonFace(g,"A",539,1103,48,34,!bankIsB); ButtonFace(g,"B",597,1103,48,34,bankIsB);
         Center(g,"⇆",673,1105,24,Muted,false); ButtonFace(g,"FLAT",701,1103,82,34,false); ButtonFace(g,"BYPASS",793,1103,110,34,bypassed);
         using(Pen divider=new Pen(Color.FromArgb(70,82,82))) g.DrawLine(divider,918,1106,918,1136);
-        // The status line reads "NO LIVE DEVICE" in preview instead of the live path label.
-        TextAt(g,preview?"NO LIVE DEVICE":CurrentPathLabel(),938,1112,14,Cyan);
+        // The status line shows a notice for its six seconds, wrapped in smaller type to fit before
+        // the limiter controls, then the path label, which reads "NO LIVE DEVICE" in preview.
+        if(DateTime.UtcNow<noticeUntil){GraphicsState state=NaturalText(g,938,1100);try{using(SolidBrush b=new SolidBrush(Cyan))g.DrawString(status,DrawingFont(11),b,new RectangleF(0,0,240,44));}finally{g.Restore(state);}}
+        else TextAt(g,preview?"NO LIVE DEVICE":CurrentPathLabel(),938,1112,14,Cyan);
         DrawAdvanced(g);
         DrawContinuousChassis(g);
     }

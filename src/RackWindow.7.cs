@@ -170,13 +170,14 @@ internal partial class RackWindow : Form {
   }
   protected override void OnKeyUp(KeyEventArgs e) { if (e.KeyCode == Keys.A) StopAudition(); base.OnKeyUp(e); }
   /// <summary>
-  /// A press of any button goes to the advanced and feature handlers first; a left press then tries
-  /// the pro row, the control deck, the channel buttons and the readouts, then the header, the meter
-  /// reset, the cut and stereo-link switches, and starts a drag on the graph, a fader or a knob. A
-  /// left press anywhere else in the top strip drags the window.
+  /// A press on the rack takes the keyboard from the lists and buttons. A press of any button goes
+  /// to the advanced and feature handlers first; a left press then tries the pro row, the control
+  /// deck, the channel buttons and the readouts, then the header, the meter reset, the cut and
+  /// stereo-link switches, and starts a drag on the graph, a fader or a knob. A left press anywhere
+  /// else in the top strip drags the window.
   /// </summary>
   protected override void OnMouseDown(MouseEventArgs e) {
-    base.OnMouseDown(e);
+    base.OnMouseDown(e); rackTakesKeyboard = true; Focus(); rackTakesKeyboard = false;
     // The module under the press is kept, so a captured drag stays in that module's layout.
     pointerModule = ModuleAt(new PointF((e.X - ox) / scale, (e.Y - oy) / scale)); PointF p = Local(e.Location);
     if (AdvancedMouseDown(e, p) || FeatureMouseDown(e, p) || e.Button != MouseButtons.Left) return;
@@ -239,6 +240,10 @@ internal partial class RackWindow : Form {
   }
   protected override void OnMouseDoubleClick(MouseEventArgs e) { base.OnMouseDoubleClick(e); if (e.Button == MouseButtons.Left) EditFrequencyLabel(Local(e.Location)); }
   /// <summary>
+  /// While the rack holds the keyboard, the arrow keys are its own and do not move the focus.
+  /// </summary>
+  protected override bool IsInputKey(Keys keyData) { return (keyData & Keys.KeyCode) >= Keys.Left && (keyData & Keys.KeyCode) <= Keys.Down || base.IsInputKey(keyData); }
+  /// <summary>
   /// Keys left by the inline fields, undo and redo and the feature keys, and not typed into a list
   /// or the readout editor: Up and Down step the selected gain by 0.5 dB, Right and Left select the
   /// next or previous band on screen, R and L the channel, Escape stops any audition or listen and
@@ -246,7 +251,7 @@ internal partial class RackWindow : Form {
   /// </summary>
   protected override void OnKeyDown(KeyEventArgs e) {
     base.OnKeyDown(e);
-    if (DynamicFieldKey(e) || ProKey(e) || FeatureKeyDown(e) || device.Focused || preset.Focused || rackValueEditor != null && rackValueEditor.Focused) return;
+    if (DynamicFieldKey(e) || rackValueEditor != null && rackValueEditor.Focused || ProKey(e) || FeatureKeyDown(e) || device.Focused || preset.Focused) return;
     if (e.KeyCode == Keys.Up || e.KeyCode == Keys.Down) SetKnob(2, Gains[selected] + (e.KeyCode == Keys.Up ? .5 : -.5), true);
     else if (e.KeyCode == Keys.Right || e.KeyCode == Keys.Left) SelectBand(BandAtSlot(Array.IndexOf(DisplayBandOrder(), selected) + (e.KeyCode == Keys.Right ? 1 : -1)), false);
     else if (e.KeyCode == Keys.R || e.KeyCode == Keys.L) SelectChannel(e.KeyCode == Keys.R ? 1 : 0);
@@ -255,9 +260,10 @@ internal partial class RackWindow : Form {
   }
   /// <summary>
   /// The controller shortcut arrives as WM_HOTKEY with the id DesktopIntegration registers it
-  /// under.
+  /// under. The focus that a press on the rack gives the window (WM_SETFOCUS) stays with it rather
+  /// than passing on to the list or button that held it last.
   /// </summary>
-  protected override void WndProc(ref Message m) { if (m.Msg == 0x0312 && m.WParam.ToInt64() == 0x5145) RestoreRack(); base.WndProc(ref m); }
+  protected override void WndProc(ref Message m) { if (m.Msg == 0x0007 && rackTakesKeyboard) { DefWndProc(ref m); return; } if (m.Msg == 0x0312 && m.WParam.ToInt64() == 0x5145) RestoreRack(); base.WndProc(ref m); }
   /// <summary>
   /// Painting stops before the controls are disposed, and the bitmaps and the controls' fonts are
   /// freed after them.

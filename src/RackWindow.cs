@@ -30,7 +30,7 @@ partial class RackWindow : Form {
   [DllImport("user32.dll")] static extern short GetAsyncKeyState(int key);
   [DllImport("user32.dll")] static extern int GetGuiResources(IntPtr process,int flags);
   readonly Bitmap skin;
-  bool dragging, renderingDisposed;
+  bool dragging, renderingDisposed, rackTakesKeyboard;
   bool auditioning, marquee, slopeSnap, zoomDragging, closingRackEditor, detectorListen, detectorLatched, detectorLatchMode;
   double snappedFrequency;
   PointF marqueeStart, marqueeEnd;

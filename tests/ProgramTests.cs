@@ -9,7 +9,7 @@ using Xunit;
 [Collection("licence store")]
 public class ProgramTests
 {
-    static object Field(object owner, string name)
+    internal static object Field(object owner, string name)
     {
         return owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
     }
