@@ -3,14 +3,24 @@
  * device's effect chain. It cannot process audio here and publishes no meters; it gives the
  * controller what it asks of the DLL itself: Native31GetResponse, the response curve computed for
  * real from the settings block that EqSettings.NativeResponse writes, with the filter formulas of
- * Equalizer.Biquad, and the COM self-registration exports, which succeed (it has no COM class).
+ * Equalizer.Biquad, and the COM self-registration exports, which record this file's full path as
+ * the engine class's InprocServer32 and remove that class key again, in Mono's registry store.
  * Built with gcc as a shared library under the DLL's own name, beside Qurvature.exe.
  */
+#define _GNU_SOURCE
+#include <dlfcn.h>
+#include <errno.h>
+#include <ftw.h>
+#include <limits.h>
 #include <math.h>
 #include <stdint.h>
+#include <stdio.h>
+#include <stdlib.h>
 #include <string.h>
+#include <sys/stat.h>
 
 #define S_OK 0
+#define SELFREG_E_CLASS ((int32_t)0x80040201)
 #define E_INVALIDARG ((int32_t)0x80070057)
 #define BANDS 31
 
@@ -104,5 +114,46 @@ int32_t Native31GetResponse(uint32_t bytes, const uint8_t *settings, uint32_t ra
     return S_OK;
 }
 
-int32_t DllRegisterServer(void) { return S_OK; }
-int32_t DllUnregisterServer(void) { return S_OK; }
+/* Mono keeps HKLM in folders under MONO_REGISTRY_PATH (by default /etc/mono/registry), a folder a
+ * key, named in lower case, with the key's values in values.xml; DeviceSetup.EnginePath reads the
+ * default value of the engine class's InprocServer32 from there through Microsoft.Win32.Registry. */
+static void class_key(char *key, size_t size)
+{
+    const char *store = getenv("MONO_REGISTRY_PATH");
+    snprintf(key, size, "%s/LocalMachine/software/classes/clsid/{e67bca32-19e9-4aba-9a56-31e840710b12}",
+             store ? store : "/etc/mono/registry");
+}
+
+int32_t DllRegisterServer(void)
+{
+    Dl_info self;
+    char path[PATH_MAX], key[PATH_MAX + 64];
+    if (!dladdr((void *)DllRegisterServer, &self) || !realpath(self.dli_fname, path)) return SELFREG_E_CLASS;
+    class_key(key, PATH_MAX);
+    strcat(key, "/inprocserver32");
+    for (char *c = key + 1; *c; c++)
+        if (*c == '/') { *c = 0; mkdir(key, 0755); *c = '/'; }
+    mkdir(key, 0755);
+    strcat(key, "/values.xml");
+    FILE *values = fopen(key, "w");
+    if (values == NULL) return SELFREG_E_CLASS;
+    fputs("<values>\n<value name=\"\"\ntype=\"string\">", values);
+    for (const char *c = path; *c; c++)
+        if (*c == '&') fputs("&amp;", values);
+        else if (*c == '<') fputs("&lt;", values);
+        else fputc(*c, values);
+    fputs("</value>\n</values>\n", values);
+    return fclose(values) == 0 ? S_OK : SELFREG_E_CLASS;
+}
+
+static int remove_entry(const char *path, const struct stat *status, int type, struct FTW *walk)
+{
+    return remove(path);
+}
+
+int32_t DllUnregisterServer(void)
+{
+    char key[PATH_MAX];
+    class_key(key, sizeof key);
+    return nftw(key, remove_entry, 16, FTW_DEPTH | FTW_PHYS) == 0 || errno == ENOENT ? S_OK : SELFREG_E_CLASS;
+}

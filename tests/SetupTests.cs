@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -27,6 +28,24 @@ public class SetupTests
     public void SettingsRoundTripRestoresTheEndpoint()
     {
         DeviceSetup.TestRoundTrip();
+    }
+
+    [Fact]
+    public void EngineUpgradeRegistersItsEngineOnceAndUninstallRemovesIt()
+    {
+        // An older engine, alone where an install beside the tests puts it.
+        string folder = AppDomain.CurrentDomain.BaseDirectory, root = Path.Combine(folder, "Native31");
+        if (Directory.Exists(root)) Directory.Delete(root, true);
+        Directory.CreateDirectory(root);
+        File.WriteAllBytes(Path.Combine(root, "Native31Apo.dll"), File.ReadAllBytes(Path.Combine(folder, "Native31Apo.dll")).Concat(new byte[] { 0 }).ToArray());
+        Assert.Equal(0, Controller.Run("--upgrade-engine").Code);
+        string engine = Directory.GetFiles(root, "Native31Apo-*.dll").Single();
+        int backups = Directory.GetFiles(Controller.DataFile("Backups"), "Engine-*.dll").Length;
+        // The hash-named engine is now the registered one, so a second upgrade has nothing to do.
+        Assert.Equal(0, Controller.Run("--upgrade-engine").Code);
+        Assert.Equal(backups, Directory.GetFiles(Controller.DataFile("Backups"), "Engine-*.dll").Length);
+        Assert.Equal(0, Controller.Run("--uninstall-engine").Code);
+        Assert.False(File.Exists(engine));
     }
 
     [Fact]
