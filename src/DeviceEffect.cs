@@ -189,10 +189,10 @@ internal sealed class DeviceEffect : IDisposable
                 bandView.Write(0, BandMeterMagic);
                 bandView.Write(4, 1);
             }
-            catch (IOException)
+            catch (Exception error) when (error is IOException || error is InvalidDataException)
             {
-                // Opening failures release whatever was created, so the next attempt after the
-                // throttle starts from nothing.
+                // Opening failures, a band file of the wrong size among them, release whatever was
+                // created, so the next attempt after the throttle starts from nothing.
                 DisposeBandMeter();
                 return false;
             }
@@ -945,7 +945,7 @@ internal sealed class DeviceEffect : IDisposable
     /// <summary>
     /// Runs the controller elevated with --action, Render or Capture, and the endpoint GUID. A
     /// nonzero exit becomes an exception carrying the first line of the setup error log when that
-    /// file exists.
+    /// file exists and is not empty.
     /// </summary>
     public static void Setup(string action, CoreAudio.Device device, bool output)
     {
@@ -957,8 +957,8 @@ internal sealed class DeviceEffect : IDisposable
             string log = Path.Combine(Environment.GetFolderPath(
                 Environment.SpecialFolder.CommonApplicationData),
                 "Native31", "LastSetupError.txt");
-            string message = File.Exists(log) ? File.ReadAllLines(log)[0]
-                : "See the setup log in ProgramData.";
+            string message = File.Exists(log) && new FileInfo(log).Length > 0
+                ? File.ReadAllLines(log)[0] : "See the setup log in ProgramData.";
             throw new InvalidOperationException("Device setup did not complete. " + message);
         }
     }

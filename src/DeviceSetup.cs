@@ -382,8 +382,8 @@ internal static class DeviceSetup {
                 }
             }
         }
-        // File.Move fails if the backup already exists. Apply only snapshots when no backup is
-        // present.
+        // File.Move fails if the backup already exists. Apply deletes any older backup before it
+        // snapshots.
         string temporary = backup + ".tmp"; document.Save(temporary); File.Move(temporary, backup);
     }
     /// <summary>
@@ -546,9 +546,9 @@ internal static class DeviceSetup {
         // The fixed prefix only gives EndpointGuid a '{' to split on. An already hooked endpoint
         // returns here without a snapshot, registry writes or reload.
         if (Attached("{0.0.0.00000000}." + guid, flow == "Render")) return;
-        // An existing backup is kept. It records the state before the first install, not any later
-        // state.
-        if (!File.Exists(backup)) Snapshot(key, backup);
+        // The endpoint holds no hook here, so its current state is the original one. Any older
+        // backup, which a user could have left in the shared folder, is replaced by a new snapshot.
+        File.Delete(backup); Snapshot(key, backup);
         try {
         // The subkeys are created under a lease on the endpoint key, because the two values leases
         // below require them to exist.
@@ -644,7 +644,7 @@ internal static class DeviceSetup {
             // A DLL still loaded by the audio service cannot be deleted. It is renamed to a unique
             // name, so a later install can write the normal path.
             try { File.Delete(installed); }
-            catch (IOException) {
+            catch (Exception error) when (error is IOException || error is UnauthorizedAccessException) {
                 // Schedule cleanup at the next boot.
                 string pending = Path.Combine(InstallRoot, "Native31Apo.removed-" + Guid.NewGuid().ToString("N") + ".dll");
                 File.Move(installed, pending);

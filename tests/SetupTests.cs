@@ -49,6 +49,25 @@ public class SetupTests
     }
 
     [Fact]
+    public void BandFileOfTheWrongSizeGivesNoBandLevels()
+    {
+        var device = new CoreAudio.Device("{0.0.0.00000000}." + Guid.NewGuid().ToString("B"), "Band test");
+        string settings = DeviceSetup.SettingsPath(DeviceSetup.EndpointGuid(device.Id));
+        Directory.CreateDirectory(Path.GetDirectoryName(settings));
+        byte[] header = new byte[4096];
+        BitConverter.GetBytes(0x3145334E).CopyTo(header, 0);
+        BitConverter.GetBytes(1).CopyTo(header, 4);
+        File.WriteAllBytes(settings, header);
+        File.WriteAllBytes(settings + ".band", new byte[100]);
+        try
+        {
+            float left, right;
+            using (var effect = new DeviceEffect(device, true)) Assert.False(effect.BandLevels(17, out left, out right));
+        }
+        finally { File.Delete(settings); File.Delete(settings + ".band"); }
+    }
+
+    [Fact]
     public void InstallationIdIsAStableCanonicalQpcId()
     {
         string id = MachineInstallation.Id;
