@@ -47,7 +47,7 @@ internal static class Program
   }
   if (args.Length == 1 && args[0] == "--uninstall-engine") {
    try { DeviceSetup.RemoveAll(); }
-   catch (Exception ex) { File.WriteAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),@"Syrono\UninstallError.txt"),ex.ToString()); Environment.ExitCode=1; }
+   catch (Exception ex) { try { File.WriteAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),@"Syrono\UninstallError.txt"),ex.ToString()); } catch { } Environment.ExitCode=1; }
    return;
   }
   // The mode word minus its two dashes, for example repair from --repair, goes to Apply together
@@ -159,9 +159,9 @@ internal static class Program
     // WaitOne(0) consumes the pending signal.
     using(var activator=new System.Windows.Forms.Timer{Interval=300}){
      activator.Tick+=delegate{
-      // Exit is checked first and closes the form only while it is enabled; otherwise the activate
-      // event is checked.
-      if(exitRequest.WaitOne(0)&&form.Enabled)form.Close();
+      // Exit is checked first, and taken only while the form is enabled, so a request made during
+      // a modal dialog closes the form once it ends; otherwise the activate event is checked.
+      if(form.Enabled&&exitRequest.WaitOne(0))form.Close();
       else if(activate.WaitOne(0))form.RestoreRack();
      };
      activator.Start();

@@ -125,7 +125,8 @@ internal partial class RackWindow : Form
             SettingsButton close = new SettingsButton { Text = "CLOSE", Bounds = new Rectangle(776, 588, 180, 44) };
             Controls.AddRange(new Control[] { start, stop, loop, close });
             status.SetBounds(24, 646, 932, 35); status.BackColor = Color.Transparent; status.ForeColor = Cyan;
-            status.Text = "STOPPED · Select an output and press START. Nothing plays automatically."; Controls.Add(status);
+            // A failure to list the outputs keeps its message in place of the prompt.
+            if (status.Text.Length == 0) status.Text = "STOPPED · Select an output and press START. Nothing plays automatically."; Controls.Add(status);
             start.Click += delegate
             {
                 try

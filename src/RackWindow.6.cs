@@ -603,7 +603,7 @@ internal partial class RackWindow : Form {
             bandSelection[band] = !bandSelection[band];
             if (bandSelection[band]) {
                 selected = band;
-            } else {
+            } else if (band == selected) {
                 // Removing the primary band passes that role to the lowest index still selected.
                 int selectedBand = Array.FindIndex(bandSelection, delegate(bool value) { return value; });
                 // If nothing is left, the band is added back, so the set is never empty.

@@ -293,8 +293,8 @@ internal partial class RackWindow:Form{
         try{
             if(commit)SetKnob(editedKnob,value,false);
             // The fields are cleared before the control is removed, so any nested call sees no
-            // open editor.
-            rackValueEditor=null;editedKnob=-1;Controls.Remove(editor);editor.Dispose();EndEditGesture();Invalidate();
+            // open editor. The shared tooltip lets go of the editor before it is disposed.
+            rackValueEditor=null;editedKnob=-1;Controls.Remove(editor);tips.SetToolTip(editor,null);editor.Dispose();EndEditGesture();Invalidate();
         }finally{closingRackEditor=false;}
     }
     /// <summary>
