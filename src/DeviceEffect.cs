@@ -221,7 +221,7 @@ internal sealed class DeviceEffect : IDisposable
         {
             int ready = bandView.ReadInt32(20);
             if ((ready & 1) != 0) continue;
-            int generationNow = bandView.ReadInt32(24);
+            int echoedBand = bandView.ReadInt32(24);
             float l = bandView.ReadSingle(32);
             float r = bandView.ReadSingle(36);
             uint txTick = bandView.ReadUInt32(40);
@@ -231,7 +231,7 @@ internal sealed class DeviceEffect : IDisposable
             // The field at 24 must echo the band just requested, so levels for the previous
             // selection are not shown after a switch.
             if (magic != BandMeterMagic
-                 || generationNow != band
+                 || echoedBand != band
                  || unchecked((uint)(now - txTick)) > 500
                  || float.IsNaN(l) || float.IsInfinity(l)
                  || float.IsNaN(r) || float.IsInfinity(r)
@@ -463,17 +463,17 @@ internal sealed class DeviceEffect : IDisposable
         {
             return false;
         }
-        int ready = input ? 3492 : 856;
-        int length = input ? 3504 : 868;
-        int data = input ? 3508 : 872;
+        int generationOffset = input ? 3492 : 856;
+        int lengthOffset = input ? 3504 : 868;
+        int dataOffset = input ? 3508 : 872;
         for (int attempt = 0; attempt < 3; attempt++)
         {
-            int generation = view.ReadInt32(ready);
-            if ((generation & 1) == 0 && view.ReadInt32(length) == 128)
+            int generation = view.ReadInt32(generationOffset);
+            if ((generation & 1) == 0 && view.ReadInt32(lengthOffset) == 128)
             {
-                view.ReadArray(data, values, 0, 128);
+                view.ReadArray(dataOffset, values, 0, 128);
                 Thread.MemoryBarrier();
-                if (generation == view.ReadInt32(ready))
+                if (generation == view.ReadInt32(generationOffset))
                 {
                     return true;
                 }
@@ -710,12 +710,12 @@ internal sealed class DeviceEffect : IDisposable
         {
             int seq = view.ReadInt32(1432);
             if ((seq & 1) != 0) continue;
-            uint cookie = view.ReadUInt32(1436);
+            uint publishedTick = view.ReadUInt32(1436);
             uint rate = view.ReadUInt32(1440);
             // Age limit in ms: 48000 Hz gives 12288000 / 48000 = 256, raised to the 650 floor;
             // 8000 Hz or below gives 1536.
             uint maxAge = Math.Max(650, 12288000 / Math.Max(8000, rate));
-            if (unchecked((uint)(Environment.TickCount - (int)cookie))
+            if (unchecked((uint)(Environment.TickCount - (int)publishedTick))
                 > maxAge)
             {
                 return new float[0, 2];

@@ -45,7 +45,7 @@ internal static class DeviceSetup {
     /// default InstallRoot\Native31Apo.dll, even if that file is missing.
     /// </summary>
     internal static string EnginePath() {
-        string registryPath = Path.Combine(InstallRoot, "Native31Apo.dll");
+        string defaultPath = Path.Combine(InstallRoot, "Native31Apo.dll");
         using (RegistryKey machine = Machine()) {
             // The current class ID is tried first, and the legacy ID only if that key is absent.
             using (RegistryKey inproc = machine.OpenSubKey("SOFTWARE\\Classes\\CLSID\\" + Clsid + "\\InprocServer32") ?? machine.OpenSubKey("SOFTWARE\\Classes\\CLSID\\" + LegacyClsid + "\\InprocServer32")) {
@@ -63,7 +63,7 @@ internal static class DeviceSetup {
                 }
             }
         }
-        return registryPath;
+        return defaultPath;
     }
 
     /// <summary>

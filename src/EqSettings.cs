@@ -61,7 +61,7 @@ public class EqSettings{
  /// are cloned one by one; without this, editing a snapshot would change the original.
  /// </summary>
  public EqSettings Clone(){var copy=(EqSettings)MemberwiseClone();copy.Gain=(double[])Gain.Clone();copy.Frequency=(double[])Frequency.Clone();copy.Q=(double[])Q.Clone();copy.RightGain=(double[])RightGain.Clone();copy.RightFrequency=(double[])RightFrequency.Clone();copy.RightQ=(double[])RightQ.Clone();CloneDynamics(copy);return copy;}
- public static void TestNativeResponse(){int checked_=0;foreach(int rate in new[]{8000,44100,48000,96000,192000,384000})foreach(int slope in new[]{6,12,24,48})foreach(int channel in new[]{0,1}){
+ public static void TestNativeResponse(){int configurations=0;foreach(int rate in new[]{8000,44100,48000,96000,192000,384000})foreach(int slope in new[]{6,12,24,48})foreach(int channel in new[]{0,1}){
   var settings=new EqSettings{HPEnabled=true,LPEnabled=true,HPSlope=slope,LPSlope=slope,StereoLink=false};settings.Gain[17]=6;settings.Q[17]=.7;settings.RightGain[17]=-9;settings.RightQ[17]=8;settings.RightFrequency[17]=1700;
   var native=settings.NativeResponse(rate,channel,false,127);
   var filters=new List<Equalizer.Biquad>();for(int i=0;i<31;i++){
@@ -80,11 +80,11 @@ public class EqSettings{
    double expected=settings.Preamp+20*Math.Log10(Math.Max(1e-10,gain));
    if(expected>-180&&Math.Abs(native[i]-expected)>.015)throw new Exception("Native response differs from independent reference.");
   }
-  checked_++;
+  configurations++;
   // A bypassed response must be exactly zero at every point, preamp included.
   foreach(var v in settings.NativeResponse(rate,channel,true,127))if(v!=0)throw new Exception("Bypass response is not flat.");
  }
- Console.WriteLine("PASS: native response export, independent reference and bypass: "+checked_+" configurations.");}
+ Console.WriteLine("PASS: native response export, independent reference and bypass: "+configurations+" configurations.");}
  /// <summary>
  /// Whole slopes travel as integers, and fractional ones are scaled by 1000: 24 becomes 24, and
  /// 12.5 becomes 12500.

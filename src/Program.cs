@@ -192,11 +192,11 @@ internal static class Engine
   foreach(int rate in new[]{44100,48000,96000,192000}){
    foreach(double f in Frequencies){
     foreach(double gain in new[]{-12.0,0.0,12.0}){
-     var q=new Equalizer.Biquad();q.Configure(f,gain,rate,4.318);
+     var filter=new Equalizer.Biquad();filter.Configure(f,gain,rate,4.318);
      double power=0;
      for(int n=0;n<rate*2;n++){
       double input=Math.Sin(2*Math.PI*f*n/rate);
-      double result=q.Run(input,0);
+      double result=filter.Run(input,0);
       Assert(!double.IsNaN(result)&&!double.IsInfinity(result),"filter stability");
       // Only the second second is summed, so the start-up transient is left out.
       if(n>=rate)power+=result*result;
@@ -208,7 +208,7 @@ internal static class Engine
      // The measured gain must be within 0.12 dB of the request, and the analytic Magnitude within
      // 0.001 dB.
      Assert(Math.Abs(measured-gain)<0.12,"gain at "+f+" Hz / "+rate+" Hz");
-     Assert(Math.Abs(20*Math.Log10(q.Magnitude(f,rate))-gain)<0.001,"curve matches DSP");
+     Assert(Math.Abs(20*Math.Log10(filter.Magnitude(f,rate))-gain)<0.001,"curve matches DSP");
      cases++;
     }
    }

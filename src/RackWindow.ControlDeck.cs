@@ -336,7 +336,7 @@ internal partial class RackWindow : Form
             if(!preserved||reloaded.Load("Voice").Preamp!=3)throw new Exception("Failed save damaged the original preset.");
             EqSettings aRack=saved.Clone();aRack.Gain[5]=7;
             library.SaveRackSession("Test-endpoint",new RackSession{Current=saved.Clone(),A=aRack,B=saved.Clone(),BankB=true,Bypass=true,Selected=5,Channel=1});
-            RackSession endpoint=library.ReadRackSession("Test-endpoint");if(endpoint.A.Gain[5]!=7||!endpoint.BankB||!endpoint.Bypass||endpoint.Selected!=5||endpoint.Channel!=1)throw new Exception("Complete A/B session recall failed.");
+            RackSession session=library.ReadRackSession("Test-endpoint");if(session.A.Gain[5]!=7||!session.BankB||!session.Bypass||session.Selected!=5||session.Channel!=1)throw new Exception("Complete A/B session recall failed.");
             string legacyPath=Path.Combine(directory,"Legacy.n31");saved.Save(legacyPath);
             // Removing both dynamic nodes from a saved file mimics a preset without dynamic data.
             // Loading it must leave the bands at mode 0.

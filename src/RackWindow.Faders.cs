@@ -93,8 +93,8 @@ internal partial class RackWindow : Form {
             float x = side == 0 ? 1483f : 1568f;
             // Bit 0 of clipBits lights the left CLIP lamp and bit 1 the right.
             bool over = (clipBits & (1 << side)) != 0;
-            using (SolidBrush idle = new SolidBrush(over ? Color.FromArgb(251, 35, 26) : Color.FromArgb(58, 13, 10)))
-                g.FillEllipse(idle, x + 4, 144, 10, 10);
+            using (SolidBrush lamp = new SolidBrush(over ? Color.FromArgb(251, 35, 26) : Color.FromArgb(58, 13, 10)))
+                g.FillEllipse(lamp, x + 4, 144, 10, 10);
             if (over) {
                 using (Pen halo = new Pen(Color.FromArgb(50, 255, 42, 22), 7))
                     g.DrawEllipse(halo, x + 4, 144, 10, 10);
@@ -253,12 +253,12 @@ internal partial class RackWindow : Form {
         // below checks both.
         TestClick(180, 660);
         TestClick(1071, 631);
-        double band = model.Gain[17];
+        double leftGain = model.Gain[17];
         p = TestPoint(831, 479);
         OnMouseWheel(new MouseEventArgs(MouseButtons.None, 0, p.X, p.Y, 120));
         // The wheel over the fader body must raise only the right gain of band 17 and leave the
         // left value at its earlier level.
-        if (model.StereoLink || channel != 1 || model.Gain[17] != band || model.RightGain[17] <= band)
+        if (model.StereoLink || channel != 1 || model.Gain[17] != leftGain || model.RightGain[17] <= leftGain)
             throw new Exception("Stereo link and body-channel editing failed.");
         TestClick(848, 1122);
         if (!bypassed) throw new Exception("Bypass hit region failed.");
@@ -468,9 +468,9 @@ internal partial class RackWindow : Form {
         // The dark backing panel is painted only when no skin is loaded; the logo is drawn in both
         // cases.
         if (skin == null) {
-            using (SolidBrush legacyPanel = new SolidBrush(
+            using (SolidBrush backing = new SolidBrush(
                     Color.FromArgb(18, 22, 23))) {
-                g.FillRectangle(legacyPanel, 96, 5, 392, 80);
+                g.FillRectangle(backing, 96, 5, 392, 80);
             }
         }
         Branding.DrawLogo(g, new RectangleF(102, 17.5f, 377, 55));

@@ -424,15 +424,15 @@ internal partial class RackWindow : Form {
     /// </summary>
     private void SaveDesktopPreferences() {
         if (preview) return;
-        CoreAudio.Device selected = device.SelectedItem as CoreAudio.Device;
-        if (selected == null) return;
+        CoreAudio.Device selectedDevice = device.SelectedItem as CoreAudio.Device;
+        if (selectedDevice == null) return;
         try
         {
             using (RegistryKey key=Registry.CurrentUser.CreateSubKey(DesktopIntegration.PreferencesKey))
             {
                 key.SetValue("AnalyserMode",analyserMode); key.SetValue("AverageMs",averageMs); key.SetValue("PeakHold",analyserHold?1:0);
                 key.SetValue("ParametricMode",parametricMode?1:0); key.SetValue("SlopeSnap",slopeSnap?1:0); key.SetValue("SnapPeaks",snapPeaks?1:0);
-                key.SetValue("Device",selected.Id); key.SetValue("Output",output?1:0);
+                key.SetValue("Device",selectedDevice.Id); key.SetValue("Output",output?1:0);
             }
         }
         catch (Exception ex) { Notice("Could not save desktop preferences: " + ex.Message); }

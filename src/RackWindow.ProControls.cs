@@ -25,11 +25,11 @@ internal partial class RackWindow : Form {
         for (int i = 0; i < 128; i++) {
             // Bins are log-spaced from 20 to 20000: bin i sits at 20·1000^((i+0.5)/128), so bin 0
             // maps to about 20.5 and bin 127 to about 19470.
-            double frame = 20.0 * Math.Pow(1000.0, (i + 0.5) / 128.0);
+            double hz = 20.0 * Math.Pow(1000.0, (i + 0.5) / 128.0);
             float db = bins[i];
             // dB maps linearly with clamping: −90 dB or below sits on the bottom edge, 0 dB or
             // above on the top, and −45 dB at mid-height.
-            points[i] = new PointF(GraphX(frame), area.Bottom - (float)Clamp((db + 90f) / 90f, 0, 1) * area.Height);
+            points[i] = new PointF(GraphX(hz), area.Bottom - (float)Clamp((db + 90f) / 90f, 0, 1) * area.Height);
         }
         if (fill) {
             using (GraphicsPath path = new GraphicsPath()) {
@@ -225,10 +225,10 @@ internal partial class RackWindow : Form {
     }
 
     private string SessionId() {
-        CoreAudio.Device selected = device.SelectedItem as CoreAudio.Device;
+        CoreAudio.Device selectedDevice = device.SelectedItem as CoreAudio.Device;
         // Keys sessions by direction and endpoint GUID with its braces stripped, so render and
         // capture sessions on one device are stored apart.
-        if (selected != null) return (output ? "Render-" : "Capture-") + DeviceSetup.EndpointGuid(selected.Id).Trim(new char[] { '{', '}' });
+        if (selectedDevice != null) return (output ? "Render-" : "Capture-") + DeviceSetup.EndpointGuid(selectedDevice.Id).Trim(new char[] { '{', '}' });
         return output ? "Output-offline" : "Input-offline";
     }
     private void SaveSession() {

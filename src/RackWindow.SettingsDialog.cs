@@ -59,7 +59,7 @@ internal partial class RackWindow : Form
             // While a live session runs but is not Connected, momentary and short-term show a dash
             // and an empty bar instead of their last readings. Integrated, range and peak still
             // show values.
-            bool inclomplete = !demo && session.Running && !session.Connected;
+            bool disconnected = !demo && session.Running && !session.Connected;
             for (int i = 0; i < 5; i++)
             {
                 // Panels are 212 wide on a 220 pitch, leaving 8-unit gaps. The last panel spans
@@ -71,7 +71,7 @@ internal partial class RackWindow : Form
                 Center(g, notes[i], x + 106, 161, 12, Muted, false);
                 // The peak cell uses a smaller size because it carries two numbers. It turns
                 // OrangeRed when either channel's Peak exceeds 1, and is Cyan otherwise.
-                Center(g, inclomplete && i < 2 ? "—" : values[i], x + 106, 191,
+                Center(g, disconnected && i < 2 ? "—" : values[i], x + 106, 191,
                     i == 4 ? 24 : 32, i == 4 && (t.Peak[0] > 1 || t.Peak[1] > 1) ?
                     Color.OrangeRed : Cyan, false);
                 // Only momentary and short-term get a level bar.
@@ -79,7 +79,7 @@ internal partial class RackWindow : Form
                 {
                     // Negative infinity is passed while the session is disconnected, so the bar
                     // draws at its floor.
-                    Bar(g, x + 14, inclomplete ? double.NegativeInfinity :
+                    Bar(g, x + 14, disconnected ? double.NegativeInfinity :
                         (i == 0 ? t.Momentary : t.ShortTerm));
                 }
             }

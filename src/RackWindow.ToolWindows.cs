@@ -85,7 +85,7 @@ internal partial class RackWindow : Form
 
             string[] names = { "FREQUENCY / START · Hz", "SWEEP END · Hz", "SWEEP LENGTH · seconds", "LEVEL · dBFS PEAK MAX", "NOISE WIDTH · octaves" };
             decimal[] minima = { 20m, 20m, 1m, -90m, 0.1m };
-            decimal[] maima = { 20000m, 20000m, 180m, -6m, 4m };
+            decimal[] maxima = { 20000m, 20000m, 180m, -6m, 4m };
             decimal[] defaults = { 1000m, 20000m, 10m, -30m, 0.333m };
             for (int index = 0; index < 5; index++)
             {
@@ -94,7 +94,7 @@ internal partial class RackWindow : Form
                 // steps, 3 is dBFS in 1 dB steps, and 4 is octaves shown to three decimals.
                 values[index] = new RackValue { Name = "SignalValue" + index, AccessibleName = names[index], Owner = rack,
                     Bounds = new Rectangle(24 + index * 188, 285, 180, 160), Rotary = true,
-                    Minimum = minima[index], Maximum = maima[index], DecimalPlaces = index == 4 ? 3 : 1,
+                    Minimum = minima[index], Maximum = maxima[index], DecimalPlaces = index == 4 ? 3 : 1,
                     Increment = index < 2 ? 10m : index == 3 ? 1m : 0.1m, Logarithmic = index < 2,
                     Unit = index == 0 || index == 1 ? "Hz" : index == 2 ? "s" : index == 3 ? "dBFS" : "oct",
                     Font = owned, Value = defaults[index], BackColor = Color.Transparent };
