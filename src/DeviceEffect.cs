@@ -120,7 +120,7 @@ internal sealed class DeviceEffect : IDisposable
         s.LimiterCeiling = v.ReadSingle(152);
         s.LimiterRelease = v.ReadSingle(156);
         // Gain is stored in tenths of a dB, offset by 12: a field of 90 reads as 9.0 - 12 = -3 dB.
-        s.LimiterGain = limiterGain ? ((int)(w >> 3 & 0x1FF) / 10.0 - 12.0) : 0;
+        s.LimiterGain = limiterGain ? ((w >> 3 & 0x1FF) / 10.0 - 12.0) : 0;
     }
     private void WriteAdvancedSettings(EqSettings s)
     {
@@ -232,7 +232,7 @@ internal sealed class DeviceEffect : IDisposable
             // selection are not shown after a switch.
             if (magic != BandMeterMagic
                  || echoedBand != band
-                 || unchecked((uint)(now - txTick)) > 500
+                 || unchecked(now - txTick) > 500
                  || float.IsNaN(l) || float.IsInfinity(l)
                  || float.IsNaN(r) || float.IsInfinity(r)
                  || l < 0 || r < 0) return false;

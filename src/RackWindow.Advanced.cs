@@ -133,10 +133,10 @@ partial class RackWindow : Form {
   bool AdvancedMouseUp(PointF p) {
     // Mouse-up is consumed whenever a zoom drag was active, even if no zoom results.
     if(!zoomDragging) return false; zoomDragging=false;
-    double a=GraphHz(Math.Min(zoomStart,p.X)), b=GraphHz(Math.Max(zoomStart,p.X)); Capture=false;
+    double low=GraphHz(Math.Min(zoomStart,p.X)), high=GraphHz(Math.Max(zoomStart,p.X)); Capture=false;
     // Drags of 12 units or less count as clicks and leave the zoom unchanged, though capture is
     // still released.
-    if(Math.Abs(p.X-zoomStart)>12) SetZoom(a,b);
+    if(Math.Abs(p.X-zoomStart)>12) SetZoom(low,high);
     return true;
   }
   /// <summary>
@@ -146,8 +146,8 @@ partial class RackWindow : Form {
   /// </summary>
   bool AdvancedWheel(MouseEventArgs e,PointF p) {
     if((ModifierKeys&Keys.Control)==0 || !Hit(p,112,117,1305,205)) return false;
-    double a=GraphHz(p.X), factor=Math.Pow(1.25,-e.Delta/120.0);
-    double low=a*Math.Pow(zoomLow/a,factor), high=a*Math.Pow(zoomHigh/a,factor);
+    double cursorHz=GraphHz(p.X), factor=Math.Pow(1.25,-e.Delta/120.0);
+    double low=cursorHz*Math.Pow(zoomLow/cursorHz,factor), high=cursorHz*Math.Pow(zoomHigh/cursorHz,factor);
     SetZoom(low,high);
     return true;
   }

@@ -399,8 +399,7 @@ internal partial class RackWindow:Form{
         channel=value;snappedFrequency=0;peakCandidates=new float[0,2];TouchBoundaries();UpdateResponse();Invalidate();
     }
     private bool ChannelClick(PointF point){
-        RectangleF left=LeftChannelButton;
-        if(left.Contains(point)){SelectChannel(0);return true;}
+        if(LeftChannelButton.Contains(point)){SelectChannel(0);return true;}
         if(RightChannelButton.Contains(point)){SelectChannel(1);return true;}
         return false;
     }

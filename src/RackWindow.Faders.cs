@@ -28,8 +28,7 @@ internal partial class RackWindow : Form {
             g.DrawLine(edge, 1395, 388, 1395, 563);
         }
         // The same dB scale is labelled on both sides, at x 77 and x 1404.
-        foreach (float scaleX in new float[] { 77, 1404 }) {
-            float x = scaleX;
+        foreach (float x in new float[] { 77, 1404 }) {
             TextAt(g, "+" + BandGainRange, x - 9, 389, 16, White);
             TextAt(g, "0", x, 468, 16, White);
             TextAt(g, "−" + BandGainRange, x - 9, 546, 16, White);

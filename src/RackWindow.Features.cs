@@ -360,11 +360,10 @@ internal partial class RackWindow : Form {
     // the limits, passing through when snapping is off or when no peaks exist, and leaving gain
     // and Q untouched.
     snapPeaks = true; peakCandidates = new[,] { { 1005f, -20f }, { 2000f, -10f } };
-    double a=SnapFrequency(1007);
-    if (a != 1005 || SnapFrequency(1040) != 1005) throw new Exception("Peak capture/release hysteresis failed.");
+    if (SnapFrequency(1007) != 1005 || SnapFrequency(1040) != 1005) throw new Exception("Peak capture/release hysteresis failed.");
     if (SnapFrequency(1200) == 2000) throw new Exception("Out-of-bounds peak accepted.");
-    snapPeaks = false; double c = SnapFrequency(1007); if (c != 1007 || Gains[17] != gBefore || Qs[17] != qBefore) throw new Exception("Snapping changed gain/Q or disabled adjustment.");
-    peakCandidates = new float[0,2]; snapPeaks = true; double silenceSnap = SnapFrequency(1007); if (silenceSnap != 1007) throw new Exception("Silence produced a snap target.");
+    snapPeaks = false; if (SnapFrequency(1007) != 1007 || Gains[17] != gBefore || Qs[17] != qBefore) throw new Exception("Snapping changed gain/Q or disabled adjustment.");
+    peakCandidates = new float[0,2]; snapPeaks = true; if (SnapFrequency(1007) != 1007) throw new Exception("Silence produced a snap target.");
     snapPeaks = false;
     ToggleBandBypass(); if (!BandBypassed(17) || Gains[17] != gBefore || Qs[17] != qBefore || Frequencies[17] != fBefore) throw new Exception("Band bypass changed stored settings.");
     ToggleBandBypass(); if (BandBypassed(17)) throw new Exception("Band re-enable failed.");

@@ -69,9 +69,8 @@ internal partial class RackWindow : Form {
             TextAt(g,
                 "DYNAMIC " + activeBands + " · SELECTED Δ " + dynamicDelta.ToString("+0.0;-0.0;0.0", CultureInfo.InvariantCulture) + " dB · STATIC EQ CURVE",
                 440, 300, 11, Gold, false);
-        float lufsX = 1080;
         ButtonFace(g, "METERING", 920, 353, 130, 29, false);
-        TextAt(g, audio != null && audio.LevelMatch ? "RMS MATCH · " + ComparisonState() : "RMS MATCH OFF", lufsX, 360, 14, audio != null && audio.LevelMatch ? Cyan : Muted, false);
+        TextAt(g, audio != null && audio.LevelMatch ? "RMS MATCH · " + ComparisonState() : "RMS MATCH OFF", 1080, 360, 14, audio != null && audio.LevelMatch ? Cyan : Muted, false);
     }
 
     private bool ProClick(PointF p) {
@@ -99,9 +98,9 @@ internal partial class RackWindow : Form {
     private void EditDynamics() {
         using (Form f = ProDialog("Dynamic EQ — band " + (selected + 1) + " / " + (channel == 1 && !model.StereoLink ? "R" : "L"), 470, 365)) {
             ComboBox mode = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Bounds = new Rectangle(190, 16, 250, 28) };
-            // The item order must match the DynamicMode values, because the index is cast to and
-            // from the enum in both directions.
-            mode.Items.AddRange(new object[] { "Off", "Compress above threshold", "Boost above threshold" }); mode.SelectedIndex = (int)SelectedDynamics.Mode;
+            // The item order must match the DynamicMode values, because the index is stored as
+            // the band's mode.
+            mode.Items.AddRange(new object[] { "Off", "Compress above threshold", "Boost above threshold" }); mode.SelectedIndex = SelectedDynamics.Mode;
             f.Controls.Add(mode); f.Controls.Add(new Label { Text = "MODE", Bounds = new Rectangle(20, 20, 160, 25) });
             double[] values = { SelectedDynamics.Threshold, SelectedDynamics.Ratio, SelectedDynamics.Range, SelectedDynamics.Attack, SelectedDynamics.Release };
             double[] min = { -72, 1.0, 0.0, 0.1, 5.0 }, max = { 0, 20, 12, 200, 2000 };
@@ -126,7 +125,7 @@ internal partial class RackWindow : Form {
             // The band is written only on OK; Cancel leaves every setting as it was and skips
             // Changed.
             using (liveTimer) if (f.ShowDialog(this) == DialogResult.OK) {
-                DynamicBand band = SelectedDynamics; band.Mode = (int)(DynamicMode)mode.SelectedIndex;
+                DynamicBand band = SelectedDynamics; band.Mode = mode.SelectedIndex;
                 band.Threshold = (double)fields[0].Value; band.Ratio = (double)fields[1].Value; band.Range = (double)fields[2].Value; band.Attack = (double)fields[3].Value; band.Release = (double)fields[4].Value;
                 Changed();
             }
@@ -259,7 +258,7 @@ internal partial class RackWindow : Form {
         // NaN and infinities become 0 before clamping; otherwise 50 with limits 0…40.95 gives
         // 40.95.
         if (float.IsNaN(value) || float.IsInfinity(value)) return 0;
-        return (float)Math.Max(minimum, Math.Min(maximum, value));
+        return Math.Max(minimum, Math.Min(maximum, value));
     }
 
     /// <summary>
@@ -434,7 +433,7 @@ internal partial class RackWindow : Form {
                 using (SolidBrush clip = new SolidBrush(overloaded ? Color.FromArgb(250, 50, 35) : Color.FromArgb(58, 20, 16))) g.FillEllipse(clip, x + 3, 151, 9, 9);
                 double db = MeterDb(bank == 0 ? meterInput[channel] : meterOutput[channel]);
                 for (int segment = 0; segment <= 60; segment++) {
-                    float y = 875 - segment / (float)60 * 698;
+                    float y = 875 - segment / 60f * 698;
                     double low = -60 + segment;
                     // One segment per dB: segments at 0 dB and above are red, those from −6 dB are
                     // amber, those below are green, and those above the level are drawn empty.
