@@ -541,7 +541,7 @@ internal static class DeviceSetup {
             // The file is sized to 4096 bytes first. The header written next takes 24 bytes (uint,
             // four ints and a float of -6.0), and the rest stays zero.
             settings.SetLength(4096);
-            writer.Write(826618702u); writer.Write(1); writer.Write(0); writer.Write(0); writer.Write(0); writer.Write(-6.0f);
+            writer.Write(0x3145334Eu); writer.Write(1); writer.Write(0); writer.Write(0); writer.Write(0); writer.Write(-6.0f);
         }
         // The fixed prefix only gives EndpointGuid a '{' to split on. An already hooked endpoint
         // returns here without a snapshot, registry writes or reload.

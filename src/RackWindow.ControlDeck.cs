@@ -173,7 +173,7 @@ internal partial class RackWindow : Form
         DrawFaderPanelJoin(g);
         DrawMappedModule(g,4,DrawWarmthModule);
         DrawMappedModule(g,5,DrawDynamicModule);
-        Panel(g,64,1098,1548,46,false);
+        Panel(g,64,FooterPresetY,1548,46,false);
         TextAt(g,"PRESET",80,1112,14,White);
         // The A or B face is lit from bankIsB, and the rectangles match the hit tests in
         // ControlDeckClick.
@@ -228,7 +228,7 @@ internal partial class RackWindow : Form
             if(Hit(p,1530,862,53,31)){ToggleDynamicStage();return true;}
             return false;
         }
-        if(Hit(p,64,1098,1548,46))
+        if(Hit(p,64,FooterPresetY,1548,46))
         {
             // The swap area 653..693 covers the ⇆ glyph drawn at 673. Bypass flips the flag and
             // goes through Changed like other edits.

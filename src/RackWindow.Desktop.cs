@@ -210,7 +210,7 @@ internal partial class RackWindow : Form
         if (Visible || !tray.Visible) throw new Exception("Minimise did not retain the tray icon.");
         // Fed straight into WndProc. The checks after it require this message to restore the
         // window to Normal.
-        Message hotkey = Message.Create(Handle, 0x0312, new IntPtr(20805), IntPtr.Zero);
+        Message hotkey = Message.Create(Handle, 0x0312, new IntPtr(0x5145), IntPtr.Zero);
         WndProc(ref hotkey);
         Application.DoEvents();
         if (!Visible || WindowState != FormWindowState.Normal) throw new Exception("Shortcut restore failed.");
