@@ -4,8 +4,9 @@
  * back into the deck. Five RackValue dials edit the selected band; the syncingDeck flag stops
  * their ValueChanged handlers from writing back while SyncDeckDynamics loads them. The
  * remembered-mode table keeps each band's cut or boost choice while its stage is off, using row 0
- * when stereo link is on. ShowSettings opens the tabbed settings dialog that Sound builds, and
- * TestPro and ProSettingsTests check undo/redo and preset storage by throwing on the first failure.
+ * when stereo link is on. ShowSettings opens the tabbed settings dialog that ShowSettingsDialog
+ * builds, and TestPro and ProSettingsTests check undo/redo and preset storage by throwing on the
+ * first failure.
  */
 using System;
 using System.Drawing;
@@ -261,11 +262,11 @@ internal partial class RackWindow : Form
     }
 
     /// <summary>
-    /// Opens the settings dialog that Sound builds, on the page initialSection.
+    /// Opens the settings dialog that ShowSettingsDialog builds, on the page initialSection.
     /// </summary>
     private void ShowSettings(string screenshot=null,int initialSection=0)
     {
-        Sound(initialSection);
+        ShowSettingsDialog(initialSection);
     }
 
     internal void TestPro()

@@ -128,7 +128,7 @@ internal partial class RackWindow : Form {
     /// DrawMappedModule selects that module's source/target pair, so the order 0–3 must match those
     /// arrays.
     /// </summary>
-    private void DrawReworkedBottom(Graphics g) {
+    private void DrawBottomRack(Graphics g) {
         using (SolidBrush shell = new SolidBrush(Color.FromArgb(10, 13, 14))) g.FillRectangle(shell, 63, 611, 1548, 478);
         DrawMappedModule(g, 0, DrawPreampModule);
         DrawMappedModule(g, 1, DrawHighPassModule);

@@ -118,7 +118,7 @@ internal partial class RackWindow : Form
     /// Opens on the page initialSection. It blocks until the dialog closes and then disposes the
     /// feedback timer and the dialog.
     /// </summary>
-    private void Sound(int initialSection)
+    private void ShowSettingsDialog(int initialSection)
     {
         var dialog = new SettingsWindow(Font);
         // refresh starts as a no-op, so run and the timer can call it before any page sets its

@@ -100,7 +100,7 @@ internal partial class RackWindow : Form
                     Font = owned, Value = defaults[index], BackColor = Color.Transparent };
                 // Every value edit is pushed to a running player at once; while stopped it does
                 // nothing.
-                values[index].ValueChanged += delegate { StopForChange(); }; Controls.Add(values[index]);
+                values[index].ValueChanged += delegate { UpdateRunningPlayer(); }; Controls.Add(values[index]);
             }
             AddLabel("31-BAND FREQUENCY SHORTCUTS", 24, 456, 900);
             for (int band = 0; band < 31; band++)
@@ -143,10 +143,10 @@ internal partial class RackWindow : Form
             stop.Click += delegate { player.Stop(); };
             // One button toggles two independent flags: sweep modes flip sweepLoop, other modes
             // flip continuous, so each keeps its own setting across source changes.
-            loop.Click += delegate { if (IsSweep) sweepLoop = !sweepLoop; else continuous = !continuous; RefreshFields(); StopForChange(); };
+            loop.Click += delegate { if (IsSweep) sweepLoop = !sweepLoop; else continuous = !continuous; RefreshFields(); UpdateRunningPlayer(); };
             close.Click += delegate { Close(); };
-            source.SelectedIndexChanged += delegate { RefreshFields(); StopForChange(); };
-            route.SelectedIndexChanged += delegate { StopForChange(); };
+            source.SelectedIndexChanged += delegate { RefreshFields(); UpdateRunningPlayer(); };
+            route.SelectedIndexChanged += delegate { UpdateRunningPlayer(); };
             // Changing device stops playback rather than updating it, because the player was
             // opened on a specific device Id.
             outputs.SelectedIndexChanged += delegate { player.Stop(); };
@@ -208,7 +208,7 @@ internal partial class RackWindow : Form
                 Level = (double)values[3].Value, Octaves = (double)values[4].Value, Loop = IsSweep && sweepLoop,
                 Timed = !IsSweep && !continuous };
         }
-        private void StopForChange() { if (player.Running) player.Update(SignalConfiguration()); }
+        private void UpdateRunningPlayer() { if (player.Running) player.Update(SignalConfiguration()); }
         private void RefreshFields()
         {
             int mode = source.SelectedIndex;
