@@ -154,8 +154,8 @@ partial class RackWindow : Form {
   void DrawAdvanced(Graphics g) {
     // The rectangles here mirror the hit tests in AdvancedMouseDown; M/S and detector buttons are
     // drawn inside modules 2 and 5.
-    DrawInModule(g,2,x=>ButtonFace(x,model.MidSide?"M/S":"L/R",730,617,135,28,model.MidSide));
-    DrawInModule(g,5,x=>{ ButtonFace(x,"LATCH",840,863,75,31,detectorLatchMode); ButtonFace(x,detectorListen?"LISTEN ON":"LISTEN",925,863,100,31,detectorListen); });
+    DrawInModule(g,2,moduleGraphics=>ButtonFace(moduleGraphics,model.MidSide?"M/S":"L/R",730,617,135,28,model.MidSide));
+    DrawInModule(g,5,moduleGraphics=>{ ButtonFace(moduleGraphics,"LATCH",840,863,75,31,detectorLatchMode); ButtonFace(moduleGraphics,detectorListen?"LISTEN ON":"LISTEN",925,863,100,31,detectorListen); });
     if(Zoomed) ButtonFace(g,"RESET ZOOM",1270,353,160,29,false);
     ButtonFace(g,model.LimiterEnabled?"LIMITER ON":"LIMITER OFF",1185,1105,120,32,model.LimiterEnabled);
     // Invariant culture keeps the ceiling readout using a dot decimal separator whatever the

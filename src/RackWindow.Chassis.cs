@@ -346,7 +346,7 @@ internal partial class RackWindow:Form{
         ContextMenuStrip menu=highPass?highSlopeMenu:lowSlopeMenu;
         if(menu==null){
             menu=new ContextMenuStrip();
-            foreach(int slope in slopes){int value=slope;menu.Items.Add(new ToolStripMenuItem(value+" dB/octave",null,delegate{SetKnob(highPass?6:7,value,false);}));}
+            foreach(int slope in slopes){menu.Items.Add(new ToolStripMenuItem(slope+" dB/octave",null,delegate{SetKnob(highPass?6:7,slope,false);}));}
             if(highPass)highSlopeMenu=menu;else lowSlopeMenu=menu;
         }
         double current=highPass?model.HPSlope:model.LPSlope;
@@ -446,8 +446,8 @@ internal partial class RackWindow:Form{
             // Both regions must render pixel-identical for the left and right channels; TestPoint
             // maps their design corners to bitmap pixels.
             foreach(RectangleF staticRegion in new[]{new RectangleF(1465,104,138,31),new RectangleF(388,620,173,25)}){
-                Point a=TestPoint(staticRegion.Left,staticRegion.Top),b=TestPoint(staticRegion.Right,staticRegion.Bottom);
-                for(int y=a.Y;y<b.Y;y++)for(int x=a.X;x<b.X;x++)if(activeLeft.GetPixel(x,y)!=activeRight.GetPixel(x,y))throw new Exception("Channel selection overpainted the static meter/title region.");
+                Point topLeft=TestPoint(staticRegion.Left,staticRegion.Top),bottomRight=TestPoint(staticRegion.Right,staticRegion.Bottom);
+                for(int y=topLeft.Y;y<bottomRight.Y;y++)for(int x=topLeft.X;x<bottomRight.X;x++)if(activeLeft.GetPixel(x,y)!=activeRight.GetPixel(x,y))throw new Exception("Channel selection overpainted the static meter/title region.");
             }
         }
         model=new EqSettings();channel=0;UpdateResponse();

@@ -306,10 +306,10 @@ internal partial class RackWindow : Form {
         OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, start.X, start.Y, 0));
         // Moves the pointer right by log(2.5) / log(1500) × 1305 units, a frequency move far
         // enough to reach band 18.
-        float center = (float)(previous.X + Math.Log(2.5) / Math.Log(1500) * 1305);
-        Point right = TestPoint(center, previous.Y);
-        OnMouseMove(new MouseEventArgs(MouseButtons.Left, 1, right.X, right.Y, 0));
-        OnMouseUp(new MouseEventArgs(MouseButtons.Left, 1, right.X, right.Y, 0));
+        float targetX = (float)(previous.X + Math.Log(2.5) / Math.Log(1500) * 1305);
+        Point rightTarget = TestPoint(targetX, previous.Y);
+        OnMouseMove(new MouseEventArgs(MouseButtons.Left, 1, rightTarget.X, rightTarget.Y, 0));
+        OnMouseUp(new MouseEventArgs(MouseButtons.Left, 1, rightTarget.X, rightTarget.Y, 0));
         // The drag must stop below band 18 with at least 9.5 units between the dots, and the label
         // must show the real frequency rather than "1k"; band 21 must keep zero gain.
         if (selected != 17 || Frequencies[17] < 1100 || Frequencies[17] >= Frequencies[18]
@@ -326,9 +326,9 @@ internal partial class RackWindow : Form {
         start = TestPoint(moved.X, moved.Y);
         OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, start.X, start.Y, 0));
         // x 110 is far left of band 16, so the drag has to be stopped by the left limit.
-        Point left = TestPoint(110, moved.Y);
-        OnMouseMove(new MouseEventArgs(MouseButtons.Left, 1, left.X, left.Y, 0));
-        OnMouseUp(new MouseEventArgs(MouseButtons.Left, 1, left.X, left.Y, 0));
+        Point leftTarget = TestPoint(110, moved.Y);
+        OnMouseMove(new MouseEventArgs(MouseButtons.Left, 1, leftTarget.X, leftTarget.Y, 0));
+        OnMouseUp(new MouseEventArgs(MouseButtons.Left, 1, leftTarget.X, leftTarget.Y, 0));
         if (selected != 17 || Frequencies[17] <= Frequencies[16]
             || BandPoint(17).X - BandPoint(16).X < 9.5)
             throw new Exception("Dot crossed its left neighbour.");

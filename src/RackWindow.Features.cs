@@ -90,7 +90,7 @@ internal partial class RackWindow : Form {
   private float[,] ReadPeakCandidates() {
     if (!model.StereoLink) return audio.Peaks(channel);
     var list = new List<Tuple<float, float>>();
-    for (int ch = 0; ch < 2; ++ch) { var p = audio.Peaks(ch); for (int i = 0; i < p.GetLength(0); ++i) list.Add(Tuple.Create(p[i, 0], p[i, 1])); }
+    for (int ch = 0; ch < 2; ++ch) { var peaks = audio.Peaks(ch); for (int i = 0; i < peaks.GetLength(0); ++i) list.Add(Tuple.Create(peaks[i, 0], peaks[i, 1])); }
     list.Sort(delegate(Tuple<float,float> a, Tuple<float,float> b){ return b.Item2.CompareTo(a.Item2); });
     var kept = new List<Tuple<float,float>>();
     foreach (var candidate in list) { if (!kept.Exists(delegate(Tuple<float,float> value){ return Math.Abs(value.Item1 - candidate.Item1) < 3; })) { kept.Add(candidate); if (kept.Count == 16) break; } }
@@ -141,7 +141,7 @@ internal partial class RackWindow : Form {
     // group at once. The band is parked in pendingSingleBand and collapses only on a release
     // without movement, so dragging still moves the whole group. Ctrl-clicks return true and are
     // fully handled here.
-    if (hit >= 0) { EnsureBandSelection(); bool toggle = (ModifierKeys & Keys.Control) != 0; int count = 0; for (int i=0;i<31;++i) if (bandSelection[i]) ++count; bool was = bandSelection[hit]; SelectBand(hit, toggle); pendingSingleBand = !toggle && was && count > 1 ? hit : -1; groupMouseDown = p; return toggle; }
+    if (hit >= 0) { EnsureBandSelection(); bool toggle = (ModifierKeys & Keys.Control) != 0; int count = 0; for (int i=0;i<31;++i) if (bandSelection[i]) ++count; bool wasSelected = bandSelection[hit]; SelectBand(hit, toggle); pendingSingleBand = !toggle && wasSelected && count > 1 ? hit : -1; groupMouseDown = p; return toggle; }
     return false;
   }
   private bool FeatureMouseMove(PointF p) {
@@ -428,7 +428,7 @@ internal partial class RackWindow : Form {
             // and a fixed grain in -8/17..8/17 that depends only on column and row, so every
             // rebuild looks the same.
             double red = meanR + (sample.R - meanR) * 0.55 + shading + grain, green = meanG + (sample.G - meanG) * 0.55 + shading + grain, blue = meanB + (sample.B - meanB) * 0.55 + shading + grain;
-            double edge = Math.Min(1.0, Math.Min((float)(y - 20), 1133f - y) / 36.0);
+            double edge = Math.Min(1.0, Math.Min(y - 20, 1133f - y) / 36.0);
             // Within 36 px of either end the colour fades to the skin's own rows, reading row y at
             // the top and y - 213 at the bottom (y 1133 reads 920), so the tiled middle meets the
             // end caps smoothly.

@@ -92,10 +92,10 @@ internal partial class RackWindow : Form {
     private void DrawMappedModule(Graphics g, int index, Action<Graphics> draw) {
         // Paints the row panel across the module's full source width before the module's own
         // drawing, so every module sits on the same background.
-        DrawInModule(g, index, delegate(Graphics target) {
+        DrawInModule(g, index, delegate(Graphics moduleGraphics) {
             RectangleF source = ModuleSources[index];
-            RowPanel(target, source.X, source.Y, source.Width);
-            draw(target);
+            RowPanel(moduleGraphics, source.X, source.Y, source.Width);
+            draw(moduleGraphics);
         });
     }
     /// <summary>
@@ -256,7 +256,7 @@ internal partial class RackWindow : Form {
         model = new EqSettings { StereoLink=false };
         channel=1; selected=7; model.RightGain[7]=4; model.RightQ[7]=0.7;
         Array.Clear(bandSelection,0,31); bandSelection[7]=bandSelection[8]=true;
-        EqSettings stereoBefore=model.Clone();
+        EqSettings modelBefore=model.Clone();
         Exception failure=null; bool opened=false;
         // A Windows Forms timer ticks on the UI thread, and ShowDialog's message loop dispatches
         // it. The handler can therefore drive the dialog while OnMouseDoubleClick is blocked
@@ -294,7 +294,7 @@ internal partial class RackWindow : Form {
         // Frequencies[7] becoming 110 while model.Frequency[7] stays 100 shows the edit went only
         // to channel 1's data. bandSelection[8] being cleared shows the selection was narrowed.
         if (!opened || selected!=7 || Math.Abs(Frequencies[7]-110)>1e-8 || model.Frequency[7]!=100
-            || model.RightGain[7]!=4 || model.RightQ[7]!=.7 || Frequencies[8]!=stereoBefore.RightFrequency[8] || bandSelection[8])
+            || model.RightGain[7]!=4 || model.RightQ[7]!=.7 || Frequencies[8]!=modelBefore.RightFrequency[8] || bandSelection[8])
             throw new Exception("Frequency-label edit changed the wrong band, channel, gain or Q.");
         // The second pass types 112 and then cancels; the frequency must remain 110.
         using (Timer timer=new Timer { Interval=80 }) {
@@ -339,10 +339,10 @@ internal partial class RackWindow : Form {
     /// </summary>
     private void TestWarmthControls() {
         for (int module=0; module<ModuleSources.Length; module++) {
-            RectangleF root=ModuleSources[module];
-            PointF source=new PointF(root.X+root.Width/2, root.Y+root.Height/2),
-                mapped=ModulePointer(ModuleDisplay(source));
-            if (Math.Abs(mapped.X-source.X)>.01 || Math.Abs(mapped.Y-source.Y)>.01)
+            RectangleF sourceArea=ModuleSources[module];
+            PointF centre=new PointF(sourceArea.X+sourceArea.Width/2, sourceArea.Y+sourceArea.Height/2),
+                mapped=ModulePointer(ModuleDisplay(centre));
+            if (Math.Abs(mapped.X-centre.X)>.01 || Math.Abs(mapped.Y-centre.Y)>.01)
                 throw new Exception("Module drawing/pointer coordinates disagree.");
         }
         if (ModulePointer(new PointF(569, 720)).X!=-1000)
@@ -366,11 +366,11 @@ internal partial class RackWindow : Form {
             || Knob(new PointF(1364,769))!=7 || Knob(new PointF(158,1020))!=8
             || Knob(new PointF(314,1020))!=9 || Knob(new PointF(470,1020))!=12)
             throw new Exception("New rack knob hit regions failed.");
-        bool stereo=model.StereoLink; double preampBefore=model.Preamp;
+        bool linkBefore=model.StereoLink; double preampBefore=model.Preamp;
         // A click near the STEREO LINK switch must toggle the link without touching the preamp.
         // The second click below restores the link before the model is reset.
         TestClick(180,660);
-        if (model.StereoLink==stereo || model.Preamp!=preampBefore)
+        if (model.StereoLink==linkBefore || model.Preamp!=preampBefore)
             throw new Exception("Top-of-preamp stereo link hit target failed.");
         TestClick(180,660); model=new EqSettings(); channel=0; UpdateResponse();
         Console.WriteLine("PASS: compact cut controls, right-side switches, Warmth enable/drive/tone/mix/compensation and all relocated hit regions.");

@@ -161,10 +161,10 @@ internal partial class RackWindow : Form {
                 // Remembers the selected preset by name, so after a filter change the same entry
                 // stays selected if it is still listed. Otherwise the first row is selected, and
                 // the list stays empty with no selection when nothing matches.
-                string selected = list.SelectedIndex >= 0 && list.SelectedIndex < entries.Length ? entries[list.SelectedIndex] : null;
+                string selectedName = list.SelectedIndex >= 0 && list.SelectedIndex < entries.Length ? entries[list.SelectedIndex] : null;
                 entries = library.Find(search.Text, favs.Checked);
                 list.Items.Clear(); foreach (string entry in entries) list.Items.Add((library.IsFavourite(entry) ? "★  " : "    ") + entry);
-                int wanted = Array.IndexOf(entries, selected); if (list.Items.Count > 0) list.SelectedIndex = wanted < 0 ? 0 : wanted;
+                int wanted = Array.IndexOf(entries, selectedName); if (list.Items.Count > 0) list.SelectedIndex = wanted < 0 ? 0 : wanted;
             };
             search.TextChanged += delegate { reload(); }; favs.CheckedChanged += delegate { reload(); };
             string[] labels = { "Load", "Save current", "Rename", "Favourite", "Delete" };
@@ -287,14 +287,14 @@ internal partial class RackWindow : Form {
             float end = center + value / range * bounds.Width / (bipolar ? 2 : 1);
             using (SolidBrush fill = new SolidBrush(value < 0 ? Cyan : Gold)) g.FillRectangle(fill, Math.Min(center, end), bounds.Y, Math.Abs(end - center), bounds.Height);
         }
-        using (Pen scale = new Pen(Color.FromArgb(95, 115, 117), 1)) {
+        using (Pen tickPen = new Pen(Color.FromArgb(95, 115, 117), 1)) {
             // Five ticks, at both ends and at each quarter, plus a centre line for bipolar bars.
             for (int i = 0; i <= 4; i++) {
                 float x = bounds.X + bounds.Width * i / 4f;
-                g.DrawLine(scale, x, bounds.Y + bounds.Height - 2f, x, bounds.Bottom);
+                g.DrawLine(tickPen, x, bounds.Y + bounds.Height - 2f, x, bounds.Bottom);
             }
-            if (bipolar) g.DrawLine(scale, center, bounds.Y - 2f, center, bounds.Bottom + 2f);
-            g.DrawRectangle(scale, bounds.X, bounds.Y, bounds.Width, bounds.Height);
+            if (bipolar) g.DrawLine(tickPen, center, bounds.Y - 2f, center, bounds.Bottom + 2f);
+            g.DrawRectangle(tickPen, bounds.X, bounds.Y, bounds.Width, bounds.Height);
         }
     }
 
@@ -334,8 +334,8 @@ internal partial class RackWindow : Form {
 
     private void ClearGainMeterView() {
         // Only the first two entries, left and right, of each meter array are cleared.
-        foreach (float[] bank in new[] { meterInput, meterOutput, meterPre, meterInputHold, meterOutputHold })
-            Array.Clear(bank, 0, 2);
+        foreach (float[] meter in new[] { meterInput, meterOutput, meterPre, meterInputHold, meterOutputHold })
+            Array.Clear(meter, 0, 2);
         Array.Clear(truePeakHold, 0, 2);
         Array.Clear(truePeakCurrent, 0, 2);
         meterFlags = 0; metersAvailable = false; limiterGainReduction = 0;
