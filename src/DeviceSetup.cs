@@ -553,7 +553,7 @@ internal static class DeviceSetup {
         // The subkeys are created under a lease on the endpoint key, because the two values leases
         // below require them to exist.
         using (WriteLease endpoint = new WriteLease(key)) {
-            foreach (string child in new[] { "FxProperties", "Properties" }) using (RegistryKey exists = endpoint.Key.OpenSubKey(child, false)) if (exists == null) endpoint.Key.CreateSubKey(child).Dispose();
+            foreach (string child in new[] { "FxProperties", "Properties" }) using (RegistryKey subKey = endpoint.Key.OpenSubKey(child, false)) if (subKey == null) endpoint.Key.CreateSubKey(child).Dispose();
         }
         // Custom,1 points the engine at this device's settings file.
         using (WriteLease properties = new WriteLease(key + "\\Properties")) {

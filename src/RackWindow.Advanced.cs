@@ -22,7 +22,7 @@ partial class RackWindow : Form {
   const float FooterStatusY = 1098f;
   const float DW = 1672f, DH = 1154f;
   [DllImport("user32.dll")] static extern bool ReleaseCapture();
-  [DllImport("user32.dll")] static extern IntPtr SendMessage(IntPtr h,int m,IntPtr w,IntPtr l);
+  [DllImport("user32.dll")] static extern IntPtr SendMessage(IntPtr hWnd,int msg,IntPtr wParam,IntPtr lParam);
   /// <summary>
   /// GetAsyncKeyState reads a key's physical state whatever window has focus; GetGuiResources
   /// returns a process's GDI or USER object count, depending on flags.
@@ -188,11 +188,11 @@ partial class RackWindow : Form {
     RackValue[] all={ drive,ceiling,release };
     // Gesture start and end bracket a knob drag, so RecordEdit stores the whole drag as one undo
     // step.
-    foreach(RackValue a in all) { a.GestureStart += (_,__)=>BeginEditGesture(); a.GestureEnd += (_,__)=>EndEditGesture(); }
+    foreach(RackValue knob in all) { knob.GestureStart += (_,__)=>BeginEditGesture(); knob.GestureEnd += (_,__)=>EndEditGesture(); }
     // Any knob change writes all three values, so the model always matches the full knob trio.
-    foreach(RackValue a in all) a.ValueChanged += (_,__)=>{ model.LimiterGain=(double)drive.Value; model.LimiterCeiling=(double)ceiling.Value; model.LimiterRelease=(double)release.Value; Changed(); };
-    string[] units={"GAIN / dB","CEILING / dBTP","RELEASE / ms"};
-    for(int i=0;i<3;i++) page.Controls.Add(new Label{ BackColor=Color.Transparent,Text=units[i],ForeColor=White,TextAlign=ContentAlignment.MiddleCenter,Bounds=new Rectangle(20+i*205,100,150,23) });
+    foreach(RackValue knob in all) knob.ValueChanged += (_,__)=>{ model.LimiterGain=(double)drive.Value; model.LimiterCeiling=(double)ceiling.Value; model.LimiterRelease=(double)release.Value; Changed(); };
+    string[] captions={"GAIN / dB","CEILING / dBTP","RELEASE / ms"};
+    for(int i=0;i<3;i++) page.Controls.Add(new Label{ BackColor=Color.Transparent,Text=captions[i],ForeColor=White,TextAlign=ContentAlignment.MiddleCenter,Bounds=new Rectangle(20+i*205,100,150,23) });
     Label status=new Label{ Name="LimiterReductionStatus",BackColor=Color.Transparent,ForeColor=Gold,TextAlign=ContentAlignment.MiddleCenter,Bounds=new Rectangle(12,292,580,24) };
     page.Controls.Add(status);
     page.Controls.Add(new Label{ BackColor=Color.Transparent,Text="Gain drives the limiter; Ceiling sets its output limit.\r\nTrue-peak protection · 0.35 dB safety margin · 4× reduces aliasing.\r\nLatency: 256 samples including bypass (5.33 ms at 48 kHz).\r\nPre-limiter overload warnings remain visible.",ForeColor=Muted,Bounds=new Rectangle(12,321,580,74) });

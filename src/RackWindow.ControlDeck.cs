@@ -53,8 +53,8 @@ internal partial class RackWindow : Form
         // The font grows with the window scale but never drops below 10, and ControlFont reuses
         // fonts in half-point steps. Both corners are mapped through ModuleDisplay first, so width
         // and height come from the mapped corners and not from w and h directly.
-        control.Font=ControlFont(Math.Max(10,12*scale)); PointF a=ModuleDisplay(new PointF(x,y)),b=ModuleDisplay(new PointF(x+w,y+h));
-        control.SetBounds((int)(ox+a.X*scale),(int)(oy+a.Y*scale),(int)((b.X-a.X)*scale),(int)((b.Y-a.Y)*scale));
+        control.Font=ControlFont(Math.Max(10,12*scale)); PointF topLeft=ModuleDisplay(new PointF(x,y)),bottomRight=ModuleDisplay(new PointF(x+w,y+h));
+        control.SetBounds((int)(ox+topLeft.X*scale),(int)(oy+topLeft.Y*scale),(int)((bottomRight.X-topLeft.X)*scale),(int)((bottomRight.Y-topLeft.Y)*scale));
     }
 
     private void LayoutControlDeck()

@@ -36,7 +36,7 @@ internal partial class RackWindow : Form
             Panel(g, 1, 1, 1138, 348, false);
             Branding.DrawLogo(g, new RectangleF(20, 12, 265, 54));
             TextAt(g, "LOUDNESS", 318, 27, 22, White, false);
-            LoudnessTrack t = demo ? sample : session.Tracks[source];
+            LoudnessTrack track = demo ? sample : session.Tracks[source];
             // An error wins over the preview label, and the preview label wins over session.State.
             string status = error ?? (demo ? "PREVIEW · SAMPLE READINGS" :
                 session.State);
@@ -51,9 +51,9 @@ internal partial class RackWindow : Form
                 "INTEGRATED / LUFS", "LOUDNESS RANGE / LU", "TRUE PEAK / dBTP" };
             // The true-peak cell packs both channels into one string, with Peak[0] as L and
             // Peak[1] as R.
-            string[] values = { Number(t.Momentary), Number(t.ShortTerm),
-                Number(t.Integrated), Number(t.Range),
-                "L " + Peak(t.Peak[0]) + "   R " + Peak(t.Peak[1]) };
+            string[] values = { Number(track.Momentary), Number(track.ShortTerm),
+                Number(track.Integrated), Number(track.Range),
+                "L " + Peak(track.Peak[0]) + "   R " + Peak(track.Peak[1]) };
             string[] notes = { "400 ms", "3 seconds", "Start / Pause",
                 "10th–95th percentile", "Held maximum · L / R" };
             // While a live session runs but is not Connected, momentary and short-term show a dash
@@ -72,7 +72,7 @@ internal partial class RackWindow : Form
                 // The peak cell uses a smaller size because it carries two numbers. It turns
                 // OrangeRed when either channel's Peak exceeds 1, and is Cyan otherwise.
                 Center(g, disconnected && i < 2 ? "—" : values[i], x + 106, 191,
-                    i == 4 ? 24 : 32, i == 4 && (t.Peak[0] > 1 || t.Peak[1] > 1) ?
+                    i == 4 ? 24 : 32, i == 4 && (track.Peak[0] > 1 || track.Peak[1] > 1) ?
                     Color.OrangeRed : Cyan, false);
                 // Only momentary and short-term get a level bar.
                 if (i < 2)
@@ -80,11 +80,11 @@ internal partial class RackWindow : Form
                     // Negative infinity is passed while the session is disconnected, so the bar
                     // draws at its floor.
                     Bar(g, x + 14, disconnected ? double.NegativeInfinity :
-                        (i == 0 ? t.Momentary : t.ShortTerm));
+                        (i == 0 ? track.Momentary : track.ShortTerm));
                 }
             }
             // Seconds are shown as hours, minutes and seconds, so 3725 reads 01:02:05.
-            TextAt(g, "MEASURED " + TimeSpan.FromSeconds(t.Seconds).ToString(@"hh\:mm\:ss"),
+            TextAt(g, "MEASURED " + TimeSpan.FromSeconds(track.Seconds).ToString(@"hh\:mm\:ss"),
                 458, 279, 13, Muted, false);
             // Only source 0 is labelled as input, and any other value is labelled as output.
             TextAt(g, source == 0 ? "INPUT · BEFORE EQ" : "OUTPUT · FINAL SIGNAL",
@@ -105,12 +105,12 @@ internal partial class RackWindow : Form
             }
         }
         /// <summary>
-        /// The timer, the session and owned are released only on the disposing path. session is
+        /// The timer, the session and ownedFont are released only on the disposing path. session is
         /// null-checked because demo mode may have none.
         /// </summary>
         protected override void Dispose(bool disposing)
         {
-            if (disposing) { timer.Dispose(); if (session != null) session.Dispose(); owned.Dispose(); }
+            if (disposing) { timer.Dispose(); if (session != null) session.Dispose(); ownedFont.Dispose(); }
             base.Dispose(disposing);
         }
     }

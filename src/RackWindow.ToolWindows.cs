@@ -15,7 +15,7 @@ internal partial class RackWindow : Form
 {
     private sealed partial class SignalWindow : Form
     {
-        private readonly Font owned = new Font("Segoe UI", 11f);
+        private readonly Font ownedFont = new Font("Segoe UI", 11f);
         private readonly RackComboBox outputs = new RackComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
         private readonly RackComboBox source = new RackComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
         private readonly RackComboBox route = new RackComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
@@ -48,7 +48,7 @@ internal partial class RackWindow : Form
             // Test Signals owns its dedicated session. Closing or losing it cannot affect Rack or Monitoring.
             Name = "QurvatureTestSignals"; Text = "Qurvature · Test signals";
             ClientSize = new Size(980, 690); FormBorderStyle = FormBorderStyle.FixedSingle; MaximizeBox = false;
-            StartPosition = FormStartPosition.CenterParent; BackColor = Ink; ForeColor = White; Font = owned;
+            StartPosition = FormStartPosition.CenterParent; BackColor = Ink; ForeColor = White; Font = ownedFont;
             DoubleBuffered = true; AutoScaleMode = AutoScaleMode.None; KeyPreview = true;
 
             AddLabel("OUTPUT DEVICE", 24, 90, 450);
@@ -97,7 +97,7 @@ internal partial class RackWindow : Form
                     Minimum = minima[index], Maximum = maxima[index], DecimalPlaces = index == 4 ? 3 : 1,
                     Increment = index < 2 ? 10m : index == 3 ? 1m : 0.1m, Logarithmic = index < 2,
                     Unit = index == 0 || index == 1 ? "Hz" : index == 2 ? "s" : index == 3 ? "dBFS" : "oct",
-                    Font = owned, Value = defaults[index], BackColor = Color.Transparent };
+                    Font = ownedFont, Value = defaults[index], BackColor = Color.Transparent };
                 // Every value edit is pushed to a running player at once; while stopped it does
                 // nothing.
                 values[index].ValueChanged += delegate { UpdateRunningPlayer(); }; Controls.Add(values[index]);
@@ -191,7 +191,7 @@ internal partial class RackWindow : Form
             // set explicitly because AutoScaleMode is None.
             Scale(new SizeF(dialogScale, dialogScale));
             ClientSize = new Size((int)Math.Round(980f * dialogScale), (int)Math.Round(690f * dialogScale));
-            scaledFont = new Font(owned.FontFamily, owned.Size * dialogScale, owned.Style);
+            scaledFont = new Font(ownedFont.FontFamily, ownedFont.Size * dialogScale, ownedFont.Style);
             Font = scaledFont;
             foreach (Control child in Controls) child.Font = scaledFont;
         }
@@ -227,7 +227,7 @@ internal partial class RackWindow : Form
         private void AddLabel(string text, int x, int y, int width)
         {
             Controls.Add(new Label { Text = text, Bounds = new Rectangle(x, y, width, 27), BackColor = Color.Transparent,
-                ForeColor = White, Font = owned });
+                ForeColor = White, Font = ownedFont });
         }
         protected override void OnMouseDown(MouseEventArgs e)
         {
@@ -275,7 +275,7 @@ internal partial class RackWindow : Form
                 if (surface != null) { surface.Dispose(); surface = null; }
                 // The scaled font is disposed only after base disposal, once no control uses it.
                 if (scaledFont != null) scaledFont.Dispose();
-                owned.Dispose();
+                ownedFont.Dispose();
             }
         }
     }
@@ -292,7 +292,7 @@ internal partial class RackWindow : Form
         /// </summary>
         private readonly bool demo;
         private readonly System.Windows.Forms.Timer timer;
-        private readonly Font owned;
+        private readonly Font ownedFont;
         private readonly SettingsButton input;
         private readonly SettingsButton output;
         private readonly SettingsButton start;
@@ -314,8 +314,8 @@ internal partial class RackWindow : Form
             // Unlike SignalWindow, this form does not call Scale; each size is multiplied by
             // rack.scale and truncated as it is set.
             BackColor = Ink; DoubleBuffered = true; ClientSize = new Size((int)(1140 * rack.scale), (int)(350 * rack.scale));
-            owned = new Font("Segoe UI", 11f * rack.scale);
-            Font = owned;
+            ownedFont = new Font("Segoe UI", 11f * rack.scale);
+            Font = ownedFont;
             input = Add("LoudnessInput", "INPUT", 20, 80, 115, 34, delegate() { source = 0; });
             output = Add("LoudnessOutput", "OUTPUT", 141, 80, 115, 34, delegate() { source = 1; });
             start = Add("LoudnessStart", "START", 20, 275, 130, 38, delegate() { if (session != null) session.Start(); });

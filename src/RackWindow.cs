@@ -345,7 +345,7 @@ internal partial class RackWindow : Form {
  /// The live model is saved into the active bank before a clone of the target bank is loaded, so
  /// the bank objects are never edited directly.
  /// </summary>
- void SwitchBank(bool b){if(b==bankIsB)return;if(bankIsB)bankB=model.Clone();else bankA=model.Clone();model=(b?bankB:bankA).Clone();bankIsB=b;Changed();}
+ void SwitchBank(bool toB){if(toB==bankIsB)return;if(bankIsB)bankB=model.Clone();else bankA=model.Clone();model=(toB?bankB:bankA).Clone();bankIsB=toB;Changed();}
  /// <summary>
  /// The current edits are saved first, then the banks are exchanged. The active letter then holds
  /// what the other bank held, and the edited sound moves across.
