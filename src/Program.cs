@@ -2,9 +2,9 @@
  * Picks one mode from the command-line arguments, runs it and returns. Setup, licensing and
  * diagnostic modes run without a window. They report failures on standard error or in a text file
  * under the common application data folder, and set exit code 1. Test and preview modes build a
- * RackWindow in design preview. With no recognised mode, a single instance is guarded by a named mutex,
- * and named events let later launches raise the window or ask it to close. Engine holds the band
- * centre frequencies and a filter self-test, Branding loads and draws embedded images, and
+ * RackWindow in design preview. With no recognised mode, a single instance is guarded by a named
+ * mutex, and named events let later launches raise the window or ask it to close. Engine holds the
+ * band centre frequencies and a filter self-test, Branding loads and draws embedded images, and
  * DynamicBand and RackSession hold editable settings.
  */
 using System;
